@@ -134,16 +134,19 @@ namespace Solitaire.Tests
 			}
 		}
 		[Fact]
-		public void TableauMoveRecordsThePairAndEnablesUndo()
+		public void TableauMoveCarriesTheHeldRunRecordsThePairsAndEnablesUndo()
 		{
 			this.DealAndClear();
+			global::D.Card four = this.Lay(8, 2, 4);
 			global::D.Card five = this.Lay(8, 2, 5);
 			this.Lay(9, 2, 6);
 			global::H.ToolbarHost.i.Buttons[2].Enabled = false;
 			this.Press(8);
 			this.Press(9);
+			// The button is still down while the press is handled, so the four follows the five.
 			Assert.Same(five, this.Slots[9][1]);
-			Assert.Equal(new object[]{8, 9}, ((System.Collections.ArrayList)this.Get("j")).ToArray());
+			Assert.Same(four, this.Slots[9][2]);
+			Assert.Equal(new object[]{8, 9, 8, 9}, ((System.Collections.ArrayList)this.Get("j")).ToArray());
 			Assert.True(global::H.ToolbarHost.i.Buttons[2].Enabled);
 		}
 		[Fact]

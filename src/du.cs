@@ -362,8 +362,8 @@ namespace Solitaire
 			else if(this.rotating)
 			{
 				// Each step moves the bottom card of one slot holding two or more cards to its
-				// top. Reaching 21 ends the rotation.
-				for(int slot = this.currentSlot; slot < 21; slot++)
+				// top. Reaching 21, also when no later slot holds two cards, ends the rotation.
+				for(int slot = this.currentSlot; slot < 21; slot++, this.currentSlot = slot)
 				{
 					if(this.r[slot].Count > 1)
 					{
@@ -411,7 +411,8 @@ namespace Solitaire
 				global::D.Card replacement;
 				int choice = ChoicePanel.GetSelectedIndex();
 				// Choice 0 makes every card suit 1. Choice 1 folds suit 2 into 1 and suit 3 into
-				// 4. Mode must match, since CandidateColumns reads it.
+				// 4. Mode must match, since CandidateColumns reads it; choice 2 keeps four suits.
+				MoveRules.Mode = 4;
 				switch(choice)
 				{
 				case 0:
@@ -473,12 +474,15 @@ namespace Solitaire
 			try
 			{
 				Graphics graphics = e.Graphics;
-				graphics.FillRectangle(new SolidBrush(this.BackColor), this.ClientRectangle);
-				graphics.FillRectangle(new SolidBrush(global::D.Card.B(global::D.Card.A.Black)), this.l.d);
-				graphics.FillRectangle(new SolidBrush(this.BackColor), this.centerGap);
-				Font font = new Font(this.Font.FontFamily, (float)28, FontStyle.Bold);
+				using(SolidBrush background = new SolidBrush(this.BackColor), band = new SolidBrush(global::D.Card.B(global::D.Card.A.Black)))
+				{
+					graphics.FillRectangle(background, this.ClientRectangle);
+					graphics.FillRectangle(band, this.l.d);
+					graphics.FillRectangle(background, this.centerGap);
+				}
 				Rectangle cell = new Rectangle(0, 0, this.p, this.q);
 				int total = 21;
+				using(Font font = new Font(this.Font.FontFamily, (float)28, FontStyle.Bold))
 				using(global::B.GdiPainter painter = new global::B.GdiPainter(graphics))
 				{
 					for(int slot = 0; slot < total; slot++)
@@ -500,6 +504,11 @@ namespace Solitaire
 		protected override void OnParentChanged(EventArgs e)
 		{
 			base.OnParentChanged(e);
+			// Runs once, for the first parent: c and b are emptied below.
+			if(this.l.c.IsEmpty)
+			{
+				return;
+			}
 			this.l.d = new Rectangle(this.l.c.Right, this.l.c.Y, this.l.b.X - this.l.c.Right, this.l.c.Height);
 			this.l.c = Rectangle.Empty;
 			this.l.b = Rectangle.Empty;
@@ -520,6 +529,7 @@ namespace Solitaire
 			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.i.ImageList;
 			images.Images.RemoveAt(images.Images.Count - 1);
 			global::H.ToolbarHost.i.ImageList = images;
+			global::H.ToolbarHost.i.ButtonClick -= new ToolBarButtonClickEventHandler(this.OnToolbarButtonClick);
 			base.RemoveToolbarImage();
 		}
 		private void OnToolbarButtonClick(object sender, ToolBarButtonClickEventArgs e)
@@ -556,8 +566,8 @@ namespace Solitaire
 			{
 				source.Remove(card);
 				target.F(card);
-				// The queen is the last card of a pile.
-				if(card.O != (byte)12)
+				// The queen is the last card of a pile on a foundation.
+				if(card.O != (byte)12 || targetSlot > 7)
 				{
 					// Source before target, as RecordMove reads them.
 					this.j.Add(sourceSlot);
@@ -691,7 +701,8 @@ namespace Solitaire
 				this.U();
 				return;
 			}
-			// Stops above slot 8, and SlotTotal then ends at the highest slot still holding cards.
+			// Stops above slot 8, and SlotTotal then ends at the highest slot still holding cards;
+			// with none, there is nothing to spread and the game is Ready again.
 			for(short slot = 20; slot > 8; slot--)
 			{
 				if(this.r[slot].Count > 0)
@@ -703,6 +714,8 @@ namespace Solitaire
 					return;
 				}
 			}
+			global::D.GameBase.T((byte)0, true);
+			this.t = global::D.Flow.FlowState.Ready;
 		}
 		protected override void HandlePress(int x, int y)
 		{
@@ -818,12 +831,12 @@ namespace Solitaire
 		protected override void DropCard(global::D.Card card)
 		{
 			int slot = card.P - 1;
-			MoveRules.FindTarget(card, ref slot, ref this.r);
-			// l.G picks the second foundation column, four slots on.
+			// l.G picks the second foundation column, four slots on, before FindTarget checks it.
 			if(this.l.G)
 			{
 				slot += 4;
 			}
+			MoveRules.FindTarget(card, ref slot, ref this.r);
 			global::D.CardStack target = this.r[slot];
 			global::D.CardStack source = card.C;
 			int index = source.Count - 1;

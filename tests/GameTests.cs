@@ -111,16 +111,23 @@ namespace Solitaire.Tests
 			Assert.True(this.host.Controls.Contains(global::H.ToolbarHost.i));
 			Assert.IsType<ChoicePanel>(this.game.Controls[0]);
 			Assert.Equal(104, this.Stock.Count);
+			// Taken off and put back first, the game adds its toolbar image once.
+			this.host.Controls.Remove(this.game);
+			this.host.Controls.Add(this.game);
+			this.host.Controls.SetChildIndex(this.game, 0);
+			Assert.Equal(4, global::H.ToolbarHost.i.ImageList.Images.Count);
 		}
 		[Theory]
-		[InlineData(0, 1, 104)]
-		[InlineData(1, 2, 52)]
-		public void SuitCountFoldsSuits(int option, int mode, int spades)
+		[InlineData(0, 2, 1, 104, 0)]
+		[InlineData(1, 1, 2, 52, 52)]
+		[InlineData(2, 1, 4, 26, 26)]
+		public void SuitCountFoldsSuitsAndSetsTheMode(int option, int earlierMode, int mode, int spades, int hearts)
 		{
+			MoveRules.Mode = earlierMode;
 			this.CloseChoice(option);
 			Assert.Equal(mode, MoveRules.Mode);
 			Assert.Equal(spades, this.Stock.Count(card => card.P == 1));
-			Assert.Equal(104 - spades, this.Stock.Count(card => card.P == 4));
+			Assert.Equal(hearts, this.Stock.Count(card => card.P == 4));
 		}
 		[Fact]
 		public void DealPutsNMinusSixCardsOnSlotN()
@@ -148,6 +155,14 @@ namespace Solitaire.Tests
 			Assert.Same(four, this.Slots[9][2]);
 			Assert.Equal(new object[]{8, 9, 8, 9}, ((System.Collections.ArrayList)this.Get("j")).ToArray());
 			Assert.True(global::H.ToolbarHost.i.Buttons[2].Enabled);
+			// A queen laid on a king between tableau slots completes no pile.
+			this.Lay(10, 3, 13);
+			global::D.Card queen = this.Lay(11, 3, 12);
+			this.Press(11);
+			this.Press(10);
+			Assert.Same(queen, this.Slots[10][1]);
+			Assert.False(queen.I);
+			Assert.Equal(0, typeof(GameForm).GetField("completedPiles", GameTests.Hidden).GetValue(this.game));
 		}
 		[Fact]
 		public void KingStartsAFoundationAndTakesTheAce()
@@ -171,6 +186,13 @@ namespace Solitaire.Tests
 			this.Press(8);
 			this.Press(8);
 			Assert.Same(ace, this.Slots[0][1]);
+			// The second-column flag prefers the suit's slot four on.
+			this.Lay(4, 1, 13);
+			ace = this.Lay(8, 1, 1);
+			((global::D.Table)this.Get("l")).G = true;
+			this.Press(8);
+			this.Press(8);
+			Assert.Same(ace, this.Slots[4][1]);
 		}
 		[Fact]
 		public void QueenCompletesAPileAndUndoUnmarksIt()
@@ -204,6 +226,26 @@ namespace Solitaire.Tests
 			Assert.Equal(3, this.Slots[8].Count);
 			Assert.Equal(14, this.Slots[19].Count);
 			Assert.Equal(2, this.Slots[20].Count);
+			// A closed game no longer answers the toolbar.
+			this.game.Dispose();
+			global::H.ToolbarHost.i.Buttons[0].ImageIndex = 3;
+			this.Click(0);
+			Assert.Equal(global::D.Flow.FlowState.Ready, this.Get("t"));
+		}
+		[Fact]
+		public void DealButtonEndsWhenTheHighSlotsHoldTooFewCards()
+		{
+			this.DealAndClear();
+			global::D.Card bottom = this.Lay(8, 2, 5);
+			this.Lay(8, 2, 6);
+			this.Lay(20, 2, 7);
+			this.Click(0);
+			this.Pump(global::D.Flow.FlowState.Ready);
+			Assert.Same(bottom, this.Slots[8][1]);
+			this.Slots[20].Clear();
+			this.Click(0);
+			this.Pump(global::D.Flow.FlowState.Ready);
+			Assert.True(global::H.ToolbarHost.i.Buttons[0].Enabled);
 		}
 		[Fact]
 		public void EighthCompletedPileWins()

@@ -8,7 +8,7 @@ namespace D
 
 	public class Card
 	{
-		public enum A
+		public enum Palette
 		{
 			Navy = 0x000080,
 			Turquoise = 0x40E0D0,
@@ -17,30 +17,30 @@ namespace D
 			Black = 0x000000,
 			Taupe = 0x483C32
 		}
-		public byte P;
-		public byte O;
-		public bool I;
-		public CardStack C;
+		public byte Suit;
+		public byte Rank;
+		public bool Marked;
+		public CardStack Stack;
 		public bool FaceUp;
 		public bool Selected;
 		public Bitmap SuitImage;
 		public Card(int suit, int rank)
 		{
-			this.P = (byte)suit;
-			this.O = (byte)rank;
+			this.Suit = (byte)suit;
+			this.Rank = (byte)rank;
 			this.SuitImage = global::D.Flow.CardFactory.D(suit, Color.White);
 		}
-		public void R(Card other)
+		public void CopyFrom(Card other)
 		{
-			this.P = other.P;
-			this.O = other.O;
+			this.Suit = other.Suit;
+			this.Rank = other.Rank;
 			this.SuitImage = other.SuitImage;
 		}
-		public void U()
+		public void Deselect()
 		{
 			this.Selected = false;
 		}
-		public static Color B(Card.A colour)
+		public static Color ColorOf(Card.Palette colour)
 		{
 			return Color.FromArgb(255, Color.FromArgb((int)colour));
 		}
@@ -86,7 +86,7 @@ namespace D
 		public void F(Card card)
 		{
 			this.Add(card);
-			card.C = this;
+			card.Stack = this;
 		}
 		public void A(ref CardStack source, int index, bool faceUp)
 		{
@@ -173,7 +173,7 @@ namespace D
 			GameBase.Current = this;
 			this.o = settings[level];
 			this.Size = new Size(496, 580);
-			this.BackColor = Card.B(Card.A.DarkGreen);
+			this.BackColor = Card.ColorOf(Card.Palette.DarkGreen);
 			this.DoubleBuffered = true;
 			this.k = new Rectangle(0, 0, 496, this.q >> 1);
 			this.ResetLayout();
@@ -195,7 +195,7 @@ namespace D
 			this.l.e = Card.RankName(this.l.E);
 			Bitmap empty = new Bitmap(this.p, this.q);
 			using(Graphics graphics = Graphics.FromImage(empty))
-			using(Pen pen = new Pen(Card.B(Card.A.Charcoal)))
+			using(Pen pen = new Pen(Card.ColorOf(Card.Palette.Charcoal)))
 			{
 				graphics.DrawRectangle(pen, 0, 0, this.p - 1, this.q - 1);
 			}
@@ -292,7 +292,7 @@ namespace D
 		{
 			if(card == this.J)
 			{
-				this.J.U();
+				this.J.Deselect();
 				this.J = null;
 				this.DropCard(card);
 			}
@@ -300,7 +300,7 @@ namespace D
 			{
 				if(this.J != null)
 				{
-					this.J.U();
+					this.J.Deselect();
 				}
 				if(this.CanDrop(card))
 				{
@@ -357,8 +357,8 @@ namespace D
 		{
 			base.OnPaint(e);
 			using(Font font = new Font(FontFamily.GenericSansSerif, (float)10, FontStyle.Bold))
-			using(SolidBrush back = new SolidBrush(Card.B(Card.A.Navy)))
-			using(Pen frame = new Pen(Card.B(Card.A.Turquoise), (float)3))
+			using(SolidBrush back = new SolidBrush(Card.ColorOf(Card.Palette.Navy)))
+			using(Pen frame = new Pen(Card.ColorOf(Card.Palette.Turquoise), (float)3))
 			using(global::B.GdiPainter painter = new global::B.GdiPainter(e.Graphics))
 			{
 				this.PaintStack(this.m, e.Graphics, font, back, frame);
@@ -378,7 +378,7 @@ namespace D
 				if(card.FaceUp)
 				{
 					graphics.FillRectangle(Brushes.White, bounds);
-					graphics.DrawString(Card.RankName(card.O), font, card.P > 2?Brushes.Red:Brushes.Black, bounds.X + 2, bounds.Y + 2);
+					graphics.DrawString(Card.RankName(card.Rank), font, card.Suit > 2?Brushes.Red:Brushes.Black, bounds.X + 2, bounds.Y + 2);
 					graphics.DrawImage(card.SuitImage, bounds.X + 2, bounds.Y + 18);
 				}
 				else
@@ -398,7 +398,7 @@ namespace D
 			{
 				if(this.J != null)
 				{
-					this.J.U();
+					this.J.Deselect();
 					this.J = null;
 				}
 				this.RecordMove();

@@ -25,12 +25,12 @@ namespace Solitaire
 		}}
 		internal static bool CanStack(global::D.Card first, global::D.Card second)
 		{
-			if(first.P == second.P)
+			if(first.Suit == second.Suit)
 			{
 				// Same suit and exactly one rank higher, except that an ace (1) goes on a king
 				// (13). A pile starts with a king, then takes the ace, 2 and so on up to the
 				// queen. So if second is 13, first must be 1; if second is 5, first must be 6.
-				return first.O == (second.O == MoveRules.TopValue?1:(second.O + 1));
+				return first.Rank == (second.Rank == MoveRules.TopValue?1:(second.Rank + 1));
 			}
 			return false;
 		}
@@ -124,10 +124,10 @@ namespace Solitaire
 				return false;
 			}
 			int count = stacks[slot].Count;
-			System.Collections.ArrayList candidates = MoveRules.CandidateColumns(card.P);
+			System.Collections.ArrayList candidates = MoveRules.CandidateColumns(card.Suit);
 			// A king always returns true from here. The slot changes only if it is not an empty
 			// candidate and an empty candidate exists.
-			if(card.O == MoveRules.TopValue)
+			if(card.Rank == MoveRules.TopValue)
 			{
 				if(candidates.Contains(slot) && count == 0)
 				{
@@ -178,8 +178,8 @@ namespace Solitaire
 		{
 			this.Width = 300;
 			this.Height = 150;
-			this.BackColor = global::D.Card.B(global::D.Card.A.Navy);
-			this.ForeColor = global::D.Card.B(global::D.Card.A.Turquoise);
+			this.BackColor = global::D.Card.ColorOf(global::D.Card.Palette.Navy);
+			this.ForeColor = global::D.Card.ColorOf(global::D.Card.Palette.Turquoise);
 			this.closeButton = new global::B.PictureSlot();
 			Bitmap closeImage = default(Bitmap);
 			using(global::E.ImageLoader loader = new global::E.ImageLoader())
@@ -214,7 +214,7 @@ namespace Solitaire
 				Label caption = new Label();
 				caption.Text = captions[row];
 				caption.Location = new Point(125, captionY);
-				caption.ForeColor = global::D.Card.B(global::D.Card.A.Turquoise);
+				caption.ForeColor = global::D.Card.ColorOf(global::D.Card.Palette.Turquoise);
 				caption.Size = new Size((this.Width >> 1) - 11, this.captionFont.Height);
 				caption.TextAlign = ContentAlignment.TopLeft;
 				caption.Font = this.captionFont;
@@ -230,7 +230,7 @@ namespace Solitaire
 		{
 			using(global::B.GdiPainter painter = new global::B.GdiPainter(e.Graphics))
 			{
-				painter.B(new Rectangle(0, 0, this.Width - 1, this.Height - 1), global::D.Card.B(global::D.Card.A.DarkGreen), this.BackColor, true);
+				painter.B(new Rectangle(0, 0, this.Width - 1, this.Height - 1), global::D.Card.ColorOf(global::D.Card.Palette.DarkGreen), this.BackColor, true);
 			}
 		}
 		private void OnOptionMouseDown(object sender, MouseEventArgs e)
@@ -268,7 +268,7 @@ namespace Solitaire
 			{
 				for(int index = 0; index < 3; index++)
 				{
-					painter.B(this.checkBoxes[index], global::D.Card.B(global::D.Card.A.DarkGreen), global::D.Card.B(global::D.Card.A.Charcoal), false);
+					painter.B(this.checkBoxes[index], global::D.Card.ColorOf(global::D.Card.Palette.DarkGreen), global::D.Card.ColorOf(global::D.Card.Palette.Charcoal), false);
 					if(ChoicePanel.SelectedFlags[index])
 					{
 						e.Graphics.DrawIcon(global::D.ImageResources.o, this.checkBoxes[index].X + 2, this.checkBoxes[index].Y - 6);
@@ -418,10 +418,10 @@ namespace Solitaire
 				case 0:
 					foreach(global::D.Card card in this.m)
 					{
-						if(card.P != 1)
+						if(card.Suit != 1)
 						{
-							replacement = new global::D.Card(1, card.O);
-							card.R(replacement);
+							replacement = new global::D.Card(1, card.Rank);
+							card.CopyFrom(replacement);
 						}
 					}
 					MoveRules.Mode = 1;
@@ -429,15 +429,15 @@ namespace Solitaire
 				case 1:
 					foreach(global::D.Card card in this.m)
 					{
-						switch(card.P)
+						switch(card.Suit)
 						{
 						case 2:
-							replacement = new global::D.Card(1, card.O);
-							card.R(replacement);
+							replacement = new global::D.Card(1, card.Rank);
+							card.CopyFrom(replacement);
 							break;
 						case 3:
-							replacement = new global::D.Card(4, card.O);
-							card.R(replacement);
+							replacement = new global::D.Card(4, card.Rank);
+							card.CopyFrom(replacement);
 							break;
 						}
 					}
@@ -474,7 +474,7 @@ namespace Solitaire
 			try
 			{
 				Graphics graphics = e.Graphics;
-				using(SolidBrush background = new SolidBrush(this.BackColor), band = new SolidBrush(global::D.Card.B(global::D.Card.A.Black)))
+				using(SolidBrush background = new SolidBrush(this.BackColor), band = new SolidBrush(global::D.Card.ColorOf(global::D.Card.Palette.Black)))
 				{
 					graphics.FillRectangle(background, this.ClientRectangle);
 					graphics.FillRectangle(band, this.l.d);
@@ -492,7 +492,7 @@ namespace Solitaire
 						graphics.DrawImage(this.l.m, origin.X, origin.Y);
 						if(slot < 8)
 						{
-							painter.A(this.l.e, global::D.Card.B(global::D.Card.A.Taupe), font, cell);
+							painter.A(this.l.e, global::D.Card.ColorOf(global::D.Card.Palette.Taupe), font, cell);
 						}
 					}
 				}
@@ -562,12 +562,12 @@ namespace Solitaire
 				return false;
 			}
 			started = true;
-			if(count-- == 0 || !target[count].I)
+			if(count-- == 0 || !target[count].Marked)
 			{
 				source.Remove(card);
 				target.F(card);
 				// The queen is the last card of a pile on a foundation.
-				if(card.O != (byte)12 || targetSlot > 7)
+				if(card.Rank != (byte)12 || targetSlot > 7)
 				{
 					// Source before target, as RecordMove reads them.
 					this.j.Add(sourceSlot);
@@ -592,7 +592,7 @@ namespace Solitaire
 						this.j.Add(targetSlot);
 						global::D.GameBase.T((byte)3, true);
 					}
-					card.I = true;
+					card.Marked = true;
 				}
 				// Lets each card of a run paint before the next one moves.
 				global::System.Windows.Forms.Application.DoEvents();
@@ -666,15 +666,15 @@ namespace Solitaire
 				if(stack != null && slot < this.SlotTotal)
 				{
 					global::D.Card top = stack[stack.Count - 1];
-					if(slot < 8 && !top.I)
+					if(slot < 8 && !top.Marked)
 					{
 						this.completedPiles++;
-						top.I = true;
+						top.Marked = true;
 					}
-					else if(slot > 7 && top.I)
+					else if(slot > 7 && top.Marked)
 					{
 						this.completedPiles--;
-						top.I = false;
+						top.Marked = false;
 					}
 				}
 			}
@@ -687,7 +687,7 @@ namespace Solitaire
 			this.j.Clear();
 			if(this.J != null)
 			{
-				this.J.U();
+				this.J.Deselect();
 				this.J = null;
 			}
 			a = 0;
@@ -730,8 +730,8 @@ namespace Solitaire
 					{
 						if(this.J != null)
 						{
-							this.J.U();
-							global::D.CardStack source = this.J.C;
+							this.J.Deselect();
+							global::D.CardStack source = this.J.Stack;
 							int sourceSlot = this.E(source);
 							// An empty slot accepts only a king moving from the tableau to a
 							// foundation; any other selection is dropped.
@@ -740,7 +740,7 @@ namespace Solitaire
 								this.J = null;
 								break;
 							}
-							if(this.J.O == 13)
+							if(this.J.Rank == 13)
 							{
 								MoveRules.FindTarget(this.J, ref slot, ref this.r);
 								target = this.r[slot];
@@ -780,11 +780,11 @@ namespace Solitaire
 		}
 		protected override bool CanDrop(global::D.Card card)
 		{
-			global::D.CardStack target = card.C;
+			global::D.CardStack target = card.Stack;
 			int targetSlot = this.E(target);
 			if(this.J != null)
 			{
-				global::D.CardStack source = this.J.C;
+				global::D.CardStack source = this.J.Stack;
 				int sourceSlot = this.E(source);
 				bool toFoundation = targetSlot < 8 && sourceSlot > 7;
 				if(toFoundation || sourceSlot > 7 && targetSlot > 7)
@@ -830,7 +830,7 @@ namespace Solitaire
 		}
 		protected override void DropCard(global::D.Card card)
 		{
-			int slot = card.P - 1;
+			int slot = card.Suit - 1;
 			// l.G picks the second foundation column, four slots on, before FindTarget checks it.
 			if(this.l.G)
 			{
@@ -838,13 +838,13 @@ namespace Solitaire
 			}
 			MoveRules.FindTarget(card, ref slot, ref this.r);
 			global::D.CardStack target = this.r[slot];
-			global::D.CardStack source = card.C;
+			global::D.CardStack source = card.Stack;
 			int index = source.Count - 1;
 			bool started = false;
 			int sourceSlot = this.E(source);
 			// An empty target takes only a king, and afterwards the run continues while each card
 			// fits on the new top.
-			bool emptyStart = target.Count == 0 && card.O == MoveRules.TopValue;
+			bool emptyStart = target.Count == 0 && card.Rank == MoveRules.TopValue;
 			global::D.Card moving = card;
 			while(emptyStart || target.Count != 0 && MoveRules.CanStack(moving, target[target.Count - 1]))
 			{

@@ -126,8 +126,8 @@ namespace Solitaire.Tests
 			MoveRules.Mode = earlierMode;
 			this.CloseChoice(option);
 			Assert.Equal(mode, MoveRules.Mode);
-			Assert.Equal(spades, this.Stock.Count(card => card.P == 1));
-			Assert.Equal(hearts, this.Stock.Count(card => card.P == 4));
+			Assert.Equal(spades, this.Stock.Count(card => card.Suit == 1));
+			Assert.Equal(hearts, this.Stock.Count(card => card.Suit == 4));
 		}
 		[Fact]
 		public void DealPutsNMinusSixCardsOnSlotN()
@@ -161,7 +161,7 @@ namespace Solitaire.Tests
 			this.Press(11);
 			this.Press(10);
 			Assert.Same(queen, this.Slots[10][1]);
-			Assert.False(queen.I);
+			Assert.False(queen.Marked);
 			Assert.Equal(0, typeof(GameForm).GetField("completedPiles", GameTests.Hidden).GetValue(this.game));
 		}
 		[Fact]
@@ -202,11 +202,11 @@ namespace Solitaire.Tests
 			global::D.Card queen = this.Lay(8, 1, 12);
 			this.Press(8);
 			this.Press(0);
-			Assert.True(queen.I);
+			Assert.True(queen.Marked);
 			Assert.Same(queen, this.Slots[0][12]);
 			this.Click(2);
 			Assert.Same(queen, this.Slots[8][0]);
-			Assert.False(queen.I);
+			Assert.False(queen.Marked);
 			Assert.False(global::H.ToolbarHost.i.Buttons[2].Enabled);
 		}
 		[Fact]
@@ -266,7 +266,7 @@ namespace Solitaire.Tests
 		{
 			this.DealAndClear();
 			this.LayPileToJack(0);
-			this.Lay(0, 1, 12).I = true;
+			this.Lay(0, 1, 12).Marked = true;
 			global::D.Card king = this.Lay(8, 1, 13);
 			this.Press(0);
 			Assert.Null(this.Get("J"));

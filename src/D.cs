@@ -71,40 +71,40 @@ namespace D
 		/// <summary>
 		/// Card i lies at origin + (i / step) * (dx, dy).
 		/// </summary>
-		public void E(Point origin, int step, float dx, float dy)
+		public void Arrange(Point origin, int step, float dx, float dy)
 		{
 			this.origin = origin;
 			this.step = step;
 			this.stepX = dx;
 			this.stepY = dy;
 		}
-		public Point B(int index)
+		public Point PositionOf(int index)
 		{
 			int steps = index / this.step;
 			return new Point(this.origin.X + (int)(steps * this.stepX), this.origin.Y + (int)(steps * this.stepY));
 		}
-		public void F(Card card)
+		public void Push(Card card)
 		{
 			this.Add(card);
 			card.Stack = this;
 		}
-		public void A(ref CardStack source, int index, bool faceUp)
+		public void TakeFrom(ref CardStack source, int index, bool faceUp)
 		{
 			Card card = source[index];
 			source.RemoveAt(index);
 			card.FaceUp = faceUp;
-			this.F(card);
+			this.Push(card);
 		}
 		/// <summary>
 		/// A press at x, y on this stack, whose top is index: the first card down from index whose
 		/// face holds the point goes to the game.
 		/// </summary>
-		public void Q(int x, int y, int index)
+		public void PressAt(int x, int y, int index)
 		{
 			GameBase game = GameBase.Current;
 			for(; index >= 0; index--)
 			{
-				if(new Rectangle(this.B(index), new Size(game.p, game.q)).Contains(x, y))
+				if(new Rectangle(this.PositionOf(index), new Size(game.p, game.q)).Contains(x, y))
 				{
 					game.Press(this[index]);
 					return;
@@ -180,7 +180,7 @@ namespace D
 			int count = (int)((ArrayList)this.Snapshot[0])[0];
 			for(int index = 0; index < count; index++)
 			{
-				this.m.F(new Card(index / this.o.b % 4 + 1, index % this.o.b + 1));
+				this.m.Push(new Card(index / this.o.b % 4 + 1, index % this.o.b + 1));
 			}
 			Random random = new Random();
 			for(int index = count - 1; index > 0; index--)
@@ -208,8 +208,8 @@ namespace D
 		}
 		private Rectangle ColumnBounds(int first)
 		{
-			Point top = this.r[first].B(0);
-			return new Rectangle(top, new Size(this.p, this.r[first + 3].B(0).Y + this.q - top.Y));
+			Point top = this.r[first].PositionOf(0);
+			return new Rectangle(top, new Size(this.p, this.r[first + 3].PositionOf(0).Y + this.q - top.Y));
 		}
 		protected abstract void BeginPhase();
 		protected abstract void RunStep();
@@ -237,7 +237,7 @@ namespace D
 			if(count != 0)
 			{
 				CardStack target = this.r[(int)this.j[count - 1]];
-				this.r[(int)this.j[count - 2]].F(target[target.Count - 1]);
+				this.r[(int)this.j[count - 2]].Push(target[target.Count - 1]);
 				target.RemoveAt(target.Count - 1);
 				this.j.RemoveRange(count - 2, 2);
 			}
@@ -374,7 +374,7 @@ namespace D
 			for(int index = 0; index < stack.Count; index++)
 			{
 				Card card = stack[index];
-				Rectangle bounds = new Rectangle(stack.B(index), new Size(this.p - 1, this.q - 1));
+				Rectangle bounds = new Rectangle(stack.PositionOf(index), new Size(this.p - 1, this.q - 1));
 				if(card.FaceUp)
 				{
 					graphics.FillRectangle(Brushes.White, bounds);

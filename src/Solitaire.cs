@@ -105,7 +105,7 @@ namespace Solitaire
 				for(int row = 0; row < rows && count < MoveRules.SlotCount; row++)
 				{
 					global::D.CardStack stack = new global::D.CardStack();
-					stack.E(new Point(left[column], cursor), 1, 0, 0);
+					stack.Arrange(new Point(left[column], cursor), 1, 0, 0);
 					stacks[count++] = stack;
 					cursor += cardHeight + 6;
 				}
@@ -346,7 +346,7 @@ namespace Solitaire
 					}
 					// Deals one card per step, passing the stock's last index. Reaching SlotTotal
 					// wraps back to slot 8 for the next round.
-					this.r[this.currentSlot++].A(ref this.m, remaining, true);
+					this.r[this.currentSlot++].TakeFrom(ref this.m, remaining, true);
 					if(this.currentSlot == this.SlotTotal)
 					{
 						this.currentSlot = 8;
@@ -374,7 +374,7 @@ namespace Solitaire
 							this.r[slot][index] = this.r[slot][index + 1];
 						}
 						this.r[slot].RemoveAt(last);
-						this.r[slot].F(first);
+						this.r[slot].Push(first);
 						this.currentSlot = slot;
 						this.currentSlot++;
 						break;
@@ -396,7 +396,7 @@ namespace Solitaire
 				int remaining = source.Count;
 				if(remaining-- != 0 && this.currentSlot != this.SlotTotal - 1)
 				{
-					this.r[this.currentSlot++].A(ref source, remaining, true);
+					this.r[this.currentSlot++].TakeFrom(ref source, remaining, true);
 					return;
 				}
 				global::D.GameBase.T((byte)0, true);
@@ -465,7 +465,7 @@ namespace Solitaire
 			MoveRules.BuildColumns(ref this.r, (float)((float)(494 - 5 * this.p) / (float)4 + this.p), this.q, this.p);
 			// << binds looser than +, so y = (q + 6) * 4 + 6, just below four rows.
 			Point deckOrigin = new Point(496 - this.p - 2, (this.q + 6 << 2) + 6);
-			this.m.E(deckOrigin, this.o.b, (float)-2, (float)2);
+			this.m.Arrange(deckOrigin, this.o.b, (float)-2, (float)2);
 			this.o.b = MoveRules.TopValue;
 			this.l.E = MoveRules.TopValue;
 		}
@@ -487,7 +487,7 @@ namespace Solitaire
 				{
 					for(int slot = 0; slot < total; slot++)
 					{
-						Point origin = this.r[slot].B(0);
+						Point origin = this.r[slot].PositionOf(0);
 						cell.Location = origin;
 						graphics.DrawImage(this.l.m, origin.X, origin.Y);
 						if(slot < 8)
@@ -545,7 +545,7 @@ namespace Solitaire
 			// slotBounds keeps 21 entries even when SlotCount shrinks.
 			for(int index = 0; index < this.slotBounds.Length; index++)
 			{
-				Point origin = this.r[index].B(0);
+				Point origin = this.r[index].PositionOf(0);
 				ref Rectangle bounds = ref this.slotBounds[index];
 				bounds = new Rectangle(origin.X, origin.Y, this.p, this.q);
 			}
@@ -565,7 +565,7 @@ namespace Solitaire
 			if(count-- == 0 || !target[count].Marked)
 			{
 				source.Remove(card);
-				target.F(card);
+				target.Push(card);
 				// The queen is the last card of a pile on a foundation.
 				if(card.Rank != (byte)12 || targetSlot > 7)
 				{
@@ -772,7 +772,7 @@ namespace Solitaire
 					}
 					else
 					{
-						target.Q(x, y, top);
+						target.PressAt(x, y, top);
 					}
 					break;
 				}

@@ -82,7 +82,7 @@ namespace Solitaire.Tests
 		{
 			global::D.Card card = new global::D.Card(suit, rank);
 			card.FaceUp = true;
-			this.Slots[slot].F(card);
+			this.Slots[slot].Push(card);
 			return card;
 		}
 		private void LayPileToJack(int slot)
@@ -95,7 +95,7 @@ namespace Solitaire.Tests
 		}
 		private void Press(int slot)
 		{
-			Point at = this.Slots[slot].B(0);
+			Point at = this.Slots[slot].PositionOf(0);
 			MouseEventArgs press = new MouseEventArgs(MouseButtons.Left, 1, at.X + 5, at.Y + 5, 0);
 			GameTests.Call(typeof(Control), this.game, "OnMouseDown", press);
 			GameTests.Call(typeof(Control), this.game, "OnMouseUp", press);

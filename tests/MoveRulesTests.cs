@@ -24,7 +24,7 @@ namespace Solitaire.Tests
 			{
 				stacks[index] = new global::D.CardStack();
 			}
-			stacks[5].F(new global::D.Card(1, 13));
+			stacks[5].Push(new global::D.Card(1, 13));
 			MoveRules.Mode = mode;
 			try
 			{

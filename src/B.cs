@@ -6,7 +6,7 @@ namespace B
 
 	public class PictureSlot : PictureBox
 	{
-		public Image A { get {
+		public Image Picture { get {
 			return this.Image;
 		} set {
 			this.Image = value;
@@ -26,7 +26,7 @@ namespace B
 		/// <summary>
 		/// A one-pixel 3D frame: raised is light at the top left and dark at the bottom right.
 		/// </summary>
-		public void B(Rectangle bounds, Color light, Color dark, bool raised)
+		public void DrawFrame(Rectangle bounds, Color light, Color dark, bool raised)
 		{
 			this.pen.Color = raised?light:dark;
 			this.graphics.DrawLine(this.pen, bounds.Left, bounds.Bottom, bounds.Left, bounds.Top);
@@ -35,7 +35,7 @@ namespace B
 			this.graphics.DrawLine(this.pen, bounds.Right, bounds.Top, bounds.Right, bounds.Bottom);
 			this.graphics.DrawLine(this.pen, bounds.Right, bounds.Bottom, bounds.Left, bounds.Bottom);
 		}
-		public void A(string text, Color colour, Font font, Rectangle bounds)
+		public void DrawText(string text, Color colour, Font font, Rectangle bounds)
 		{
 			this.brush.Color = colour;
 			using(StringFormat format = new StringFormat())

@@ -17,7 +17,7 @@ namespace D.Flow
 		/// <summary>
 		/// The symbol of suit value (1 spades, 2 clubs, 3 diamonds, 4 hearts) on background.
 		/// </summary>
-		public static Bitmap D(int value, Color background)
+		public static Bitmap SuitImage(int value, Color background)
 		{
 			Bitmap image = new Bitmap(18, 20);
 			Color colour = value > 2?Color.Red:(background.GetBrightness() < 0.5f?Color.White:Color.Black);

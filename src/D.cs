@@ -28,7 +28,7 @@ namespace D
 		{
 			this.Suit = (byte)suit;
 			this.Rank = (byte)rank;
-			this.SuitImage = global::D.Flow.CardFactory.D(suit, Color.White);
+			this.SuitImage = global::D.Flow.CardFactory.SuitImage(suit, Color.White);
 		}
 		public void CopyFrom(Card other)
 		{
@@ -138,7 +138,7 @@ namespace D
 		/// <summary>
 		/// Placeholder for the check mark, whose art is hidden in the original resources.
 		/// </summary>
-		public static readonly Icon o = ImageResources.Blank();
+		public static readonly Icon CheckMark = ImageResources.Blank();
 		private static Icon Blank()
 		{
 			Bitmap image = new Bitmap(16, 16);
@@ -202,7 +202,7 @@ namespace D
 			this.l.m = empty;
 			this.timer.Interval = 15;
 			this.timer.Tick += new EventHandler(this.OnTimerTick);
-			global::H.ToolbarHost.i.ButtonClick += new ToolBarButtonClickEventHandler(this.OnToolbarClick);
+			global::H.ToolbarHost.Toolbar.ButtonClick += new ToolBarButtonClickEventHandler(this.OnToolbarClick);
 			this.BeginPhase();
 			this.U();
 		}
@@ -225,8 +225,8 @@ namespace D
 		}
 		protected virtual void RemoveToolbarImage()
 		{
-			global::H.ToolbarHost.i.Buttons[0].ImageIndex = 0;
-			global::H.ToolbarHost.i.ButtonClick -= new ToolBarButtonClickEventHandler(this.OnToolbarClick);
+			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 0;
+			global::H.ToolbarHost.Toolbar.ButtonClick -= new ToolBarButtonClickEventHandler(this.OnToolbarClick);
 		}
 		/// <summary>
 		/// Undo: j holds (source, target) slot pairs, and the target's top goes back to the source.
@@ -342,7 +342,7 @@ namespace D
 		/// </summary>
 		protected static void T(byte button, bool enabled)
 		{
-			ToolBar.ToolBarButtonCollection buttons = global::H.ToolbarHost.i.Buttons;
+			ToolBar.ToolBarButtonCollection buttons = global::H.ToolbarHost.Toolbar.Buttons;
 			if(button == 0)
 			{
 				foreach(ToolBarButton item in buttons)
@@ -366,7 +366,7 @@ namespace D
 				{
 					this.PaintStack(stack, e.Graphics, font, back, frame);
 				}
-				painter.A(this.w, Color.White, font, this.k);
+				painter.DrawText(this.w, Color.White, font, this.k);
 			}
 		}
 		private void PaintStack(CardStack stack, Graphics graphics, Font font, Brush back, Pen frame)
@@ -394,7 +394,7 @@ namespace D
 		}
 		private void OnToolbarClick(object sender, ToolBarButtonClickEventArgs e)
 		{
-			if(this.t == global::D.Flow.FlowState.Ready && global::H.ToolbarHost.i.Buttons.IndexOf(e.Button) == 2)
+			if(this.t == global::D.Flow.FlowState.Ready && global::H.ToolbarHost.Toolbar.Buttons.IndexOf(e.Button) == 2)
 			{
 				if(this.J != null)
 				{

@@ -8,7 +8,7 @@ namespace E
 	/// </summary>
 	public class ImageLoader : IDisposable
 	{
-		public Bitmap G(int index)
+		public Bitmap Load(int index)
 		{
 			Bitmap image = new Bitmap(32, 32);
 			using(Graphics graphics = Graphics.FromImage(image))

@@ -6,15 +6,15 @@ namespace H
 
 	public class ToolbarHost : Form
 	{
-		public static ToolBar i;
+		public static ToolBar Toolbar;
 		public ToolbarHost()
 		{
-			ToolbarHost.i = new ToolBar();
-			ToolbarHost.i.ImageList = new ImageList();
+			ToolbarHost.Toolbar = new ToolBar();
+			ToolbarHost.Toolbar.ImageList = new ImageList();
 			// The toolbar art is hidden in the original resources: blank placeholders.
 			for(int index = 0; index < 3; index++)
 			{
-				ToolbarHost.i.ImageList.Images.Add(new Bitmap(16, 16));
+				ToolbarHost.Toolbar.ImageList.Images.Add(new Bitmap(16, 16));
 			}
 			ToolBarButton deal = new ToolBarButton("Deal");
 			deal.ImageIndex = 0;
@@ -22,13 +22,13 @@ namespace H
 			separator.Style = ToolBarButtonStyle.Separator;
 			ToolBarButton undo = new ToolBarButton("Undo");
 			undo.ImageIndex = 2;
-			ToolbarHost.i.Buttons.AddRange(new ToolBarButton[]{deal, separator, undo});
-			ToolbarHost.i.Dock = DockStyle.Top;
+			ToolbarHost.Toolbar.Buttons.AddRange(new ToolBarButton[]{deal, separator, undo});
+			ToolbarHost.Toolbar.Dock = DockStyle.Top;
 			global::Solitaire.GameForm game = new global::Solitaire.GameForm(new global::D.GameSettings[]{new global::D.GameSettings()}, 0, typeof(ToolbarHost).Module);
 			// The game comes first, so that closing disposes it while the toolbar is still whole.
 			this.Controls.Add(game);
-			this.Controls.Add(ToolbarHost.i);
-			game.Top = ToolbarHost.i.Height;
+			this.Controls.Add(ToolbarHost.Toolbar);
+			game.Top = ToolbarHost.Toolbar.Height;
 			this.ClientSize = new Size(game.Width, game.Bottom);
 		}
 		[STAThread]

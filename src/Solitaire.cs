@@ -184,9 +184,9 @@ namespace Solitaire
 			Bitmap closeImage = default(Bitmap);
 			using(global::E.ImageLoader loader = new global::E.ImageLoader())
 			{
-				closeImage = loader.G(0);
+				closeImage = loader.Load(0);
 			}
-			this.closeButton.A = closeImage;
+			this.closeButton.Picture = closeImage;
 			this.closeButton.Size = closeImage.Size;
 			this.closeButton.Location = new Point(this.Width - 42, this.Height - 42);
 			this.closeButton.Click += new EventHandler(this.OnCloseClick);
@@ -230,7 +230,7 @@ namespace Solitaire
 		{
 			using(global::B.GdiPainter painter = new global::B.GdiPainter(e.Graphics))
 			{
-				painter.B(new Rectangle(0, 0, this.Width - 1, this.Height - 1), global::D.Card.ColorOf(global::D.Card.Palette.DarkGreen), this.BackColor, true);
+				painter.DrawFrame(new Rectangle(0, 0, this.Width - 1, this.Height - 1), global::D.Card.ColorOf(global::D.Card.Palette.DarkGreen), this.BackColor, true);
 			}
 		}
 		private void OnOptionMouseDown(object sender, MouseEventArgs e)
@@ -268,10 +268,10 @@ namespace Solitaire
 			{
 				for(int index = 0; index < 3; index++)
 				{
-					painter.B(this.checkBoxes[index], global::D.Card.ColorOf(global::D.Card.Palette.DarkGreen), global::D.Card.ColorOf(global::D.Card.Palette.Charcoal), false);
+					painter.DrawFrame(this.checkBoxes[index], global::D.Card.ColorOf(global::D.Card.Palette.DarkGreen), global::D.Card.ColorOf(global::D.Card.Palette.Charcoal), false);
 					if(ChoicePanel.SelectedFlags[index])
 					{
-						e.Graphics.DrawIcon(global::D.ImageResources.o, this.checkBoxes[index].X + 2, this.checkBoxes[index].Y - 6);
+						e.Graphics.DrawIcon(global::D.ImageResources.CheckMark, this.checkBoxes[index].X + 2, this.checkBoxes[index].Y - 6);
 					}
 				}
 			}
@@ -320,7 +320,7 @@ namespace Solitaire
 			{
 				this.choicePending = false;
 				this.t = global::D.Flow.FlowState.AwaitingChoice;
-				ChoicePanel.ImageFactory factory = new ChoicePanel.ImageFactory(global::D.Flow.CardFactory.D);
+				ChoicePanel.ImageFactory factory = new ChoicePanel.ImageFactory(global::D.Flow.CardFactory.SuitImage);
 				string[] captions = new string[3];
 				captions[0] = this.W((short)1);
 				captions[1] = this.W((short)2);
@@ -492,7 +492,7 @@ namespace Solitaire
 						graphics.DrawImage(this.l.m, origin.X, origin.Y);
 						if(slot < 8)
 						{
-							painter.A(this.l.e, global::D.Card.ColorOf(global::D.Card.Palette.Taupe), font, cell);
+							painter.DrawText(this.l.e, global::D.Card.ColorOf(global::D.Card.Palette.Taupe), font, cell);
 						}
 					}
 				}
@@ -515,21 +515,21 @@ namespace Solitaire
 			this.l.d.X -= this.p - 4;
 			this.l.d.Width = (this.p - 4 << 1) + 2;
 			this.centerGap = new Rectangle(this.l.d.Width / 2 + this.l.d.X - 5, this.l.d.Y, 10, this.l.d.Height);
-			global::H.ToolbarHost.i.Buttons[0].ImageIndex = 3;
-			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.i.ImageList;
+			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 3;
+			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.Toolbar.ImageList;
 			// RemoveToolbarImage removes this appended image again, so the two must stay paired.
 			images.Images.Add(images.Images[0]);
-			global::H.ToolbarHost.i.ImageList = images;
-			global::H.ToolbarHost.i.Buttons[0].ImageIndex = 3;
-			global::H.ToolbarHost.i.ButtonClick += new ToolBarButtonClickEventHandler(this.OnToolbarButtonClick);
+			global::H.ToolbarHost.Toolbar.ImageList = images;
+			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 3;
+			global::H.ToolbarHost.Toolbar.ButtonClick += new ToolBarButtonClickEventHandler(this.OnToolbarButtonClick);
 			this.k.Location = new Point(0, this.Height - 4 - (this.q >> 1));
 		}
 		protected override void RemoveToolbarImage()
 		{
-			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.i.ImageList;
+			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.Toolbar.ImageList;
 			images.Images.RemoveAt(images.Images.Count - 1);
-			global::H.ToolbarHost.i.ImageList = images;
-			global::H.ToolbarHost.i.ButtonClick -= new ToolBarButtonClickEventHandler(this.OnToolbarButtonClick);
+			global::H.ToolbarHost.Toolbar.ImageList = images;
+			global::H.ToolbarHost.Toolbar.ButtonClick -= new ToolBarButtonClickEventHandler(this.OnToolbarButtonClick);
 			base.RemoveToolbarImage();
 		}
 		private void OnToolbarButtonClick(object sender, ToolBarButtonClickEventArgs e)
@@ -603,8 +603,8 @@ namespace Solitaire
 		{
 			if(this.Controls.Count == 1 && this.Controls[0].GetType().Equals(typeof(ChoicePanel)))
 			{
-				global::H.ToolbarHost.i.Visible = true;
-				foreach(global::System.Windows.Forms.ToolBarButton button in global::H.ToolbarHost.i.Buttons)
+				global::H.ToolbarHost.Toolbar.Visible = true;
+				foreach(global::System.Windows.Forms.ToolBarButton button in global::H.ToolbarHost.Toolbar.Buttons)
 				{
 					button.Visible = true;
 				}
@@ -612,7 +612,7 @@ namespace Solitaire
 		}
 		private void SetToolbarState(bool visible, bool disable)
 		{
-			global::System.Windows.Forms.ToolBar.ToolBarButtonCollection buttons = global::H.ToolbarHost.i.Buttons;
+			global::System.Windows.Forms.ToolBar.ToolBarButtonCollection buttons = global::H.ToolbarHost.Toolbar.Buttons;
 			if(visible)
 			{
 				foreach(global::System.Windows.Forms.ToolBarButton button in buttons)
@@ -635,7 +635,7 @@ namespace Solitaire
 					buttons[index].Visible = false;
 				}
 			}
-			global::H.ToolbarHost.i.Visible = visible;
+			global::H.ToolbarHost.Toolbar.Visible = visible;
 		}
 		protected override void RecordMove()
 		{

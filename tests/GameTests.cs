@@ -102,20 +102,20 @@ namespace Solitaire.Tests
 		}
 		private void Click(int button)
 		{
-			ToolBar toolbar = global::H.ToolbarHost.i;
+			ToolBar toolbar = global::H.ToolbarHost.Toolbar;
 			GameTests.Call(typeof(ToolBar), toolbar, "OnButtonClick", new ToolBarButtonClickEventArgs(toolbar.Buttons[button]));
 		}
 		[Fact]
 		public void StartShowsToolbarGameAndSuitCountPanel()
 		{
-			Assert.True(this.host.Controls.Contains(global::H.ToolbarHost.i));
+			Assert.True(this.host.Controls.Contains(global::H.ToolbarHost.Toolbar));
 			Assert.IsType<ChoicePanel>(this.game.Controls[0]);
 			Assert.Equal(104, this.Stock.Count);
 			// Taken off and put back first, the game adds its toolbar image once.
 			this.host.Controls.Remove(this.game);
 			this.host.Controls.Add(this.game);
 			this.host.Controls.SetChildIndex(this.game, 0);
-			Assert.Equal(4, global::H.ToolbarHost.i.ImageList.Images.Count);
+			Assert.Equal(4, global::H.ToolbarHost.Toolbar.ImageList.Images.Count);
 		}
 		[Theory]
 		[InlineData(0, 2, 1, 104, 0)]
@@ -147,14 +147,14 @@ namespace Solitaire.Tests
 			global::D.Card four = this.Lay(8, 2, 4);
 			global::D.Card five = this.Lay(8, 2, 5);
 			this.Lay(9, 2, 6);
-			global::H.ToolbarHost.i.Buttons[2].Enabled = false;
+			global::H.ToolbarHost.Toolbar.Buttons[2].Enabled = false;
 			this.Press(8);
 			this.Press(9);
 			// The button is still down while the press is handled, so the four follows the five.
 			Assert.Same(five, this.Slots[9][1]);
 			Assert.Same(four, this.Slots[9][2]);
 			Assert.Equal(new object[]{8, 9, 8, 9}, ((System.Collections.ArrayList)this.Get("j")).ToArray());
-			Assert.True(global::H.ToolbarHost.i.Buttons[2].Enabled);
+			Assert.True(global::H.ToolbarHost.Toolbar.Buttons[2].Enabled);
 			// A queen laid on a king between tableau slots completes no pile.
 			this.Lay(10, 3, 13);
 			global::D.Card queen = this.Lay(11, 3, 12);
@@ -207,7 +207,7 @@ namespace Solitaire.Tests
 			this.Click(2);
 			Assert.Same(queen, this.Slots[8][0]);
 			Assert.False(queen.Marked);
-			Assert.False(global::H.ToolbarHost.i.Buttons[2].Enabled);
+			Assert.False(global::H.ToolbarHost.Toolbar.Buttons[2].Enabled);
 		}
 		[Fact]
 		public void DealButtonRotatesThenSpreadsTheLastSlot()
@@ -228,7 +228,7 @@ namespace Solitaire.Tests
 			Assert.Equal(2, this.Slots[20].Count);
 			// A closed game no longer answers the toolbar.
 			this.game.Dispose();
-			global::H.ToolbarHost.i.Buttons[0].ImageIndex = 3;
+			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 3;
 			this.Click(0);
 			Assert.Equal(global::D.Flow.FlowState.Ready, this.Get("t"));
 		}
@@ -245,7 +245,7 @@ namespace Solitaire.Tests
 			this.Slots[20].Clear();
 			this.Click(0);
 			this.Pump(global::D.Flow.FlowState.Ready);
-			Assert.True(global::H.ToolbarHost.i.Buttons[0].Enabled);
+			Assert.True(global::H.ToolbarHost.Toolbar.Buttons[0].Enabled);
 		}
 		[Fact]
 		public void EighthCompletedPileWins()
@@ -258,8 +258,8 @@ namespace Solitaire.Tests
 			this.Press(0);
 			Assert.Equal(global::D.Flow.FlowState.Won, this.Get("t"));
 			Assert.Equal("#5", this.Get("w"));
-			Assert.False(global::H.ToolbarHost.i.Buttons[0].Enabled);
-			Assert.False(global::H.ToolbarHost.i.Buttons[2].Enabled);
+			Assert.False(global::H.ToolbarHost.Toolbar.Buttons[0].Enabled);
+			Assert.False(global::H.ToolbarHost.Toolbar.Buttons[2].Enabled);
 		}
 		[Fact]
 		public void FoundationTopIsNotSelectedAndAMarkedQueenTakesNoCard()

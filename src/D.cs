@@ -116,19 +116,19 @@ namespace D
 
 	public class GameSettings
 	{
-		public int b = 13;
+		public int Ranks = 13;
 	}
 
 
 	public class Table
 	{
-		public Rectangle c;
-		public Rectangle b;
-		public Rectangle d;
-		public Image m;
-		public string e;
-		public int E;
-		public bool G;
+		public Rectangle LeftColumn;
+		public Rectangle RightColumn;
+		public Rectangle Band;
+		public Image EmptySlot;
+		public string EmptyText;
+		public int BaseRank;
+		public bool SecondColumn;
 		public int h;
 	}
 
@@ -180,7 +180,7 @@ namespace D
 			int count = (int)((ArrayList)this.Snapshot[0])[0];
 			for(int index = 0; index < count; index++)
 			{
-				this.m.Push(new Card(index / this.o.b % 4 + 1, index % this.o.b + 1));
+				this.m.Push(new Card(index / this.o.Ranks % 4 + 1, index % this.o.Ranks + 1));
 			}
 			Random random = new Random();
 			for(int index = count - 1; index > 0; index--)
@@ -190,16 +190,16 @@ namespace D
 				this.m[index] = this.m[other];
 				this.m[other] = card;
 			}
-			this.l.c = this.ColumnBounds(0);
-			this.l.b = this.ColumnBounds(4);
-			this.l.e = Card.RankName(this.l.E);
+			this.l.LeftColumn = this.ColumnBounds(0);
+			this.l.RightColumn = this.ColumnBounds(4);
+			this.l.EmptyText = Card.RankName(this.l.BaseRank);
 			Bitmap empty = new Bitmap(this.p, this.q);
 			using(Graphics graphics = Graphics.FromImage(empty))
 			using(Pen pen = new Pen(Card.ColorOf(Card.Palette.Charcoal)))
 			{
 				graphics.DrawRectangle(pen, 0, 0, this.p - 1, this.q - 1);
 			}
-			this.l.m = empty;
+			this.l.EmptySlot = empty;
 			this.timer.Interval = 15;
 			this.timer.Tick += new EventHandler(this.OnTimerTick);
 			global::H.ToolbarHost.Toolbar.ButtonClick += new ToolBarButtonClickEventHandler(this.OnToolbarClick);

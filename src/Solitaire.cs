@@ -465,9 +465,9 @@ namespace Solitaire
 			MoveRules.BuildColumns(ref this.r, (float)((float)(494 - 5 * this.p) / (float)4 + this.p), this.q, this.p);
 			// << binds looser than +, so y = (q + 6) * 4 + 6, just below four rows.
 			Point deckOrigin = new Point(496 - this.p - 2, (this.q + 6 << 2) + 6);
-			this.m.Arrange(deckOrigin, this.o.b, (float)-2, (float)2);
-			this.o.b = MoveRules.TopValue;
-			this.l.E = MoveRules.TopValue;
+			this.m.Arrange(deckOrigin, this.o.Ranks, (float)-2, (float)2);
+			this.o.Ranks = MoveRules.TopValue;
+			this.l.BaseRank = MoveRules.TopValue;
 		}
 		protected override void OnPaintBackground(PaintEventArgs e)
 		{
@@ -477,7 +477,7 @@ namespace Solitaire
 				using(SolidBrush background = new SolidBrush(this.BackColor), band = new SolidBrush(global::D.Card.ColorOf(global::D.Card.Palette.Black)))
 				{
 					graphics.FillRectangle(background, this.ClientRectangle);
-					graphics.FillRectangle(band, this.l.d);
+					graphics.FillRectangle(band, this.l.Band);
 					graphics.FillRectangle(background, this.centerGap);
 				}
 				Rectangle cell = new Rectangle(0, 0, this.p, this.q);
@@ -489,10 +489,10 @@ namespace Solitaire
 					{
 						Point origin = this.r[slot].PositionOf(0);
 						cell.Location = origin;
-						graphics.DrawImage(this.l.m, origin.X, origin.Y);
+						graphics.DrawImage(this.l.EmptySlot, origin.X, origin.Y);
 						if(slot < 8)
 						{
-							painter.DrawText(this.l.e, global::D.Card.ColorOf(global::D.Card.Palette.Taupe), font, cell);
+							painter.DrawText(this.l.EmptyText, global::D.Card.ColorOf(global::D.Card.Palette.Taupe), font, cell);
 						}
 					}
 				}
@@ -505,16 +505,16 @@ namespace Solitaire
 		{
 			base.OnParentChanged(e);
 			// Runs once, for the first parent: c and b are emptied below.
-			if(this.l.c.IsEmpty)
+			if(this.l.LeftColumn.IsEmpty)
 			{
 				return;
 			}
-			this.l.d = new Rectangle(this.l.c.Right, this.l.c.Y, this.l.b.X - this.l.c.Right, this.l.c.Height);
-			this.l.c = Rectangle.Empty;
-			this.l.b = Rectangle.Empty;
-			this.l.d.X -= this.p - 4;
-			this.l.d.Width = (this.p - 4 << 1) + 2;
-			this.centerGap = new Rectangle(this.l.d.Width / 2 + this.l.d.X - 5, this.l.d.Y, 10, this.l.d.Height);
+			this.l.Band = new Rectangle(this.l.LeftColumn.Right, this.l.LeftColumn.Y, this.l.RightColumn.X - this.l.LeftColumn.Right, this.l.LeftColumn.Height);
+			this.l.LeftColumn = Rectangle.Empty;
+			this.l.RightColumn = Rectangle.Empty;
+			this.l.Band.X -= this.p - 4;
+			this.l.Band.Width = (this.p - 4 << 1) + 2;
+			this.centerGap = new Rectangle(this.l.Band.Width / 2 + this.l.Band.X - 5, this.l.Band.Y, 10, this.l.Band.Height);
 			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 3;
 			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.Toolbar.ImageList;
 			// RemoveToolbarImage removes this appended image again, so the two must stay paired.
@@ -831,8 +831,8 @@ namespace Solitaire
 		protected override void DropCard(global::D.Card card)
 		{
 			int slot = card.Suit - 1;
-			// l.G picks the second foundation column, four slots on, before FindTarget checks it.
-			if(this.l.G)
+			// l.SecondColumn picks the second foundation column, four slots on, before FindTarget checks it.
+			if(this.l.SecondColumn)
 			{
 				slot += 4;
 			}
@@ -859,7 +859,7 @@ namespace Solitaire
 				}
 				moving = source[index];
 			}
-			this.l.G = false;
+			this.l.SecondColumn = false;
 		}
 		protected override System.Collections.ArrayList Snapshot { get {
 			System.Collections.ArrayList state = base.Snapshot;

@@ -189,7 +189,7 @@ namespace Solitaire.Tests
 			// The second-column flag prefers the suit's slot four on.
 			this.Lay(4, 1, 13);
 			ace = this.Lay(8, 1, 1);
-			((global::D.Table)this.Get("l")).G = true;
+			((global::D.Table)this.Get("l")).SecondColumn = true;
 			this.Press(8);
 			this.Press(8);
 			Assert.Same(ace, this.Slots[4][1]);

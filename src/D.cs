@@ -104,7 +104,7 @@ namespace D
 			GameBase game = GameBase.Current;
 			for(; index >= 0; index--)
 			{
-				if(new Rectangle(this.PositionOf(index), new Size(game.p, game.q)).Contains(x, y))
+				if(new Rectangle(this.PositionOf(index), new Size(game.cardWidth, game.cardHeight)).Contains(x, y))
 				{
 					game.Press(this[index]);
 					return;
@@ -154,52 +154,52 @@ namespace D
 	public abstract class GameBase : Control
 	{
 		internal static GameBase Current;
-		protected global::D.Flow.FlowState t;
-		protected CardStack m;
-		protected CardStack[] r;
-		protected Table l = new Table();
-		protected GameSettings o;
-		protected internal int p = 71;
-		protected internal int q = 96;
-		protected Rectangle k;
-		protected ArrayList j = new ArrayList();
-		protected bool n;
-		protected string w = "";
-		protected Card J;
-		protected int a;
+		protected global::D.Flow.FlowState flowState;
+		protected CardStack stock;
+		protected CardStack[] slots;
+		protected Table table = new Table();
+		protected GameSettings settings;
+		protected internal int cardWidth = 71;
+		protected internal int cardHeight = 96;
+		protected Rectangle statusBounds;
+		protected ArrayList moves = new ArrayList();
+		protected bool won;
+		protected string message = "";
+		protected Card selectedCard;
+		protected int pressed;
 		private Timer timer = new Timer();
 		protected GameBase(GameSettings[] settings, int level, System.Reflection.Module module)
 		{
 			GameBase.Current = this;
-			this.o = settings[level];
+			this.settings = settings[level];
 			this.Size = new Size(496, 580);
 			this.BackColor = Card.ColorOf(Card.Palette.DarkGreen);
 			this.DoubleBuffered = true;
-			this.k = new Rectangle(0, 0, 496, this.q >> 1);
+			this.statusBounds = new Rectangle(0, 0, 496, this.cardHeight >> 1);
 			this.ResetLayout();
 			int count = (int)((ArrayList)this.Snapshot[0])[0];
 			for(int index = 0; index < count; index++)
 			{
-				this.m.Push(new Card(index / this.o.Ranks % 4 + 1, index % this.o.Ranks + 1));
+				this.stock.Push(new Card(index / this.settings.Ranks % 4 + 1, index % this.settings.Ranks + 1));
 			}
 			Random random = new Random();
 			for(int index = count - 1; index > 0; index--)
 			{
 				int other = random.Next(index + 1);
-				Card card = this.m[index];
-				this.m[index] = this.m[other];
-				this.m[other] = card;
+				Card card = this.stock[index];
+				this.stock[index] = this.stock[other];
+				this.stock[other] = card;
 			}
-			this.l.LeftColumn = this.ColumnBounds(0);
-			this.l.RightColumn = this.ColumnBounds(4);
-			this.l.EmptyText = Card.RankName(this.l.BaseRank);
-			Bitmap empty = new Bitmap(this.p, this.q);
+			this.table.LeftColumn = this.ColumnBounds(0);
+			this.table.RightColumn = this.ColumnBounds(4);
+			this.table.EmptyText = Card.RankName(this.table.BaseRank);
+			Bitmap empty = new Bitmap(this.cardWidth, this.cardHeight);
 			using(Graphics graphics = Graphics.FromImage(empty))
 			using(Pen pen = new Pen(Card.ColorOf(Card.Palette.Charcoal)))
 			{
-				graphics.DrawRectangle(pen, 0, 0, this.p - 1, this.q - 1);
+				graphics.DrawRectangle(pen, 0, 0, this.cardWidth - 1, this.cardHeight - 1);
 			}
-			this.l.EmptySlot = empty;
+			this.table.EmptySlot = empty;
 			this.timer.Interval = 15;
 			this.timer.Tick += new EventHandler(this.OnTimerTick);
 			global::H.ToolbarHost.Toolbar.ButtonClick += new ToolBarButtonClickEventHandler(this.OnToolbarClick);
@@ -208,8 +208,8 @@ namespace D
 		}
 		private Rectangle ColumnBounds(int first)
 		{
-			Point top = this.r[first].PositionOf(0);
-			return new Rectangle(top, new Size(this.p, this.r[first + 3].PositionOf(0).Y + this.q - top.Y));
+			Point top = this.slots[first].PositionOf(0);
+			return new Rectangle(top, new Size(this.cardWidth, this.slots[first + 3].PositionOf(0).Y + this.cardHeight - top.Y));
 		}
 		protected abstract void BeginPhase();
 		protected abstract void RunStep();
@@ -220,8 +220,8 @@ namespace D
 		protected abstract int SlotTotal { get; }
 		protected virtual void ResetLayout()
 		{
-			this.r = new CardStack[this.SlotTotal];
-			this.m = new CardStack();
+			this.slots = new CardStack[this.SlotTotal];
+			this.stock = new CardStack();
 		}
 		protected virtual void RemoveToolbarImage()
 		{
@@ -229,19 +229,19 @@ namespace D
 			global::H.ToolbarHost.Toolbar.ButtonClick -= new ToolBarButtonClickEventHandler(this.OnToolbarClick);
 		}
 		/// <summary>
-		/// Undo: j holds (source, target) slot pairs, and the target's top goes back to the source.
+		/// Undo: moves holds (source, target) slot pairs, and the target's top goes back to the source.
 		/// </summary>
 		protected virtual void RecordMove()
 		{
-			int count = this.j.Count;
+			int count = this.moves.Count;
 			if(count != 0)
 			{
-				CardStack target = this.r[(int)this.j[count - 1]];
-				this.r[(int)this.j[count - 2]].Push(target[target.Count - 1]);
+				CardStack target = this.slots[(int)this.moves[count - 1]];
+				this.slots[(int)this.moves[count - 2]].Push(target[target.Count - 1]);
 				target.RemoveAt(target.Count - 1);
-				this.j.RemoveRange(count - 2, 2);
+				this.moves.RemoveRange(count - 2, 2);
 			}
-			if(this.j.Count == 0)
+			if(this.moves.Count == 0)
 			{
 				GameBase.T((byte)3, false);
 			}
@@ -259,15 +259,15 @@ namespace D
 		}
 		private void OnTimerTick(object sender, EventArgs e)
 		{
-			if(this.t == global::D.Flow.FlowState.Stepping)
+			if(this.flowState == global::D.Flow.FlowState.Stepping)
 			{
 				this.RunStep();
 			}
-			if(this.t == global::D.Flow.FlowState.DealFinished)
+			if(this.flowState == global::D.Flow.FlowState.DealFinished)
 			{
 				this.UpdateSlotBounds();
 			}
-			if(this.t != global::D.Flow.FlowState.Stepping)
+			if(this.flowState != global::D.Flow.FlowState.Stepping)
 			{
 				this.timer.Stop();
 			}
@@ -276,9 +276,9 @@ namespace D
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
 			base.OnMouseDown(e);
-			if(this.t == global::D.Flow.FlowState.Ready)
+			if(this.flowState == global::D.Flow.FlowState.Ready)
 			{
-				this.a = 1;
+				this.pressed = 1;
 				this.HandlePress(e.X, e.Y);
 				this.Invalidate();
 			}
@@ -286,30 +286,30 @@ namespace D
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
 			base.OnMouseUp(e);
-			this.a = 0;
+			this.pressed = 0;
 		}
 		internal void Press(Card card)
 		{
-			if(card == this.J)
+			if(card == this.selectedCard)
 			{
-				this.J.Deselect();
-				this.J = null;
+				this.selectedCard.Deselect();
+				this.selectedCard = null;
 				this.DropCard(card);
 			}
 			else
 			{
-				if(this.J != null)
+				if(this.selectedCard != null)
 				{
-					this.J.Deselect();
+					this.selectedCard.Deselect();
 				}
 				if(this.CanDrop(card))
 				{
-					this.J = card;
+					this.selectedCard = card;
 				}
 			}
-			if(this.J != null)
+			if(this.selectedCard != null)
 			{
-				this.J.Selected = true;
+				this.selectedCard.Selected = true;
 			}
 		}
 		/// <summary>
@@ -319,16 +319,16 @@ namespace D
 		{
 			this.Refresh();
 			int end = Environment.TickCount + timeout;
-			while(this.a == 1 && Environment.TickCount < end)
+			while(this.pressed == 1 && Environment.TickCount < end)
 			{
 				Application.DoEvents();
 				System.Threading.Thread.Sleep(10);
 			}
-			return this.a != 1;
+			return this.pressed != 1;
 		}
 		protected int E(CardStack stack)
 		{
-			return Array.IndexOf(this.r, stack);
+			return Array.IndexOf(this.slots, stack);
 		}
 		/// <summary>
 		/// The strings are hidden in the original resources: this answers "#" and the number.
@@ -361,12 +361,12 @@ namespace D
 			using(Pen frame = new Pen(Card.ColorOf(Card.Palette.Turquoise), (float)3))
 			using(global::B.GdiPainter painter = new global::B.GdiPainter(e.Graphics))
 			{
-				this.PaintStack(this.m, e.Graphics, font, back, frame);
-				foreach(CardStack stack in this.r)
+				this.PaintStack(this.stock, e.Graphics, font, back, frame);
+				foreach(CardStack stack in this.slots)
 				{
 					this.PaintStack(stack, e.Graphics, font, back, frame);
 				}
-				painter.DrawText(this.w, Color.White, font, this.k);
+				painter.DrawText(this.message, Color.White, font, this.statusBounds);
 			}
 		}
 		private void PaintStack(CardStack stack, Graphics graphics, Font font, Brush back, Pen frame)
@@ -374,7 +374,7 @@ namespace D
 			for(int index = 0; index < stack.Count; index++)
 			{
 				Card card = stack[index];
-				Rectangle bounds = new Rectangle(stack.PositionOf(index), new Size(this.p - 1, this.q - 1));
+				Rectangle bounds = new Rectangle(stack.PositionOf(index), new Size(this.cardWidth - 1, this.cardHeight - 1));
 				if(card.FaceUp)
 				{
 					graphics.FillRectangle(Brushes.White, bounds);
@@ -394,12 +394,12 @@ namespace D
 		}
 		private void OnToolbarClick(object sender, ToolBarButtonClickEventArgs e)
 		{
-			if(this.t == global::D.Flow.FlowState.Ready && global::H.ToolbarHost.Toolbar.Buttons.IndexOf(e.Button) == 2)
+			if(this.flowState == global::D.Flow.FlowState.Ready && global::H.ToolbarHost.Toolbar.Buttons.IndexOf(e.Button) == 2)
 			{
-				if(this.J != null)
+				if(this.selectedCard != null)
 				{
-					this.J.Deselect();
-					this.J = null;
+					this.selectedCard.Deselect();
+					this.selectedCard = null;
 				}
 				this.RecordMove();
 				this.Invalidate();

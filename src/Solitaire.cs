@@ -311,7 +311,7 @@ namespace Solitaire
 		}
 		protected override void BeginPhase()
 		{
-			this.t = global::D.Flow.FlowState.Stepping;
+			this.flowState = global::D.Flow.FlowState.Stepping;
 		}
 		protected override void RunStep()
 		{
@@ -319,7 +319,7 @@ namespace Solitaire
 			if(this.choicePending)
 			{
 				this.choicePending = false;
-				this.t = global::D.Flow.FlowState.AwaitingChoice;
+				this.flowState = global::D.Flow.FlowState.AwaitingChoice;
 				ChoicePanel.ImageFactory factory = new ChoicePanel.ImageFactory(global::D.Flow.CardFactory.SuitImage);
 				string[] captions = new string[3];
 				captions[0] = this.W((short)1);
@@ -334,19 +334,19 @@ namespace Solitaire
 			}
 			if(this.dealing)
 			{
-				int remaining = this.m.Count;
+				int remaining = this.stock.Count;
 				if(remaining-- != 0)
 				{
 					// Slot n holds at most n - 6 cards, so slot 8 stops at 2 and slot 20 at 14,
 					// and full slots are skipped. Slots 8 to 20 together hold 2 + 3 + ... + 14 =
 					// 104 cards.
-					while(this.r[this.currentSlot].Count == this.currentSlot - 6)
+					while(this.slots[this.currentSlot].Count == this.currentSlot - 6)
 					{
 						this.currentSlot++;
 					}
 					// Deals one card per step, passing the stock's last index. Reaching SlotTotal
 					// wraps back to slot 8 for the next round.
-					this.r[this.currentSlot++].TakeFrom(ref this.m, remaining, true);
+					this.slots[this.currentSlot++].TakeFrom(ref this.stock, remaining, true);
 					if(this.currentSlot == this.SlotTotal)
 					{
 						this.currentSlot = 8;
@@ -355,7 +355,7 @@ namespace Solitaire
 				}
 				else
 				{
-					this.t = global::D.Flow.FlowState.DealFinished;
+					this.flowState = global::D.Flow.FlowState.DealFinished;
 					return;
 				}
 			}
@@ -365,16 +365,16 @@ namespace Solitaire
 				// top. Reaching 21, also when no later slot holds two cards, ends the rotation.
 				for(int slot = this.currentSlot; slot < 21; slot++, this.currentSlot = slot)
 				{
-					if(this.r[slot].Count > 1)
+					if(this.slots[slot].Count > 1)
 					{
-						global::D.Card first = this.r[slot][0];
-						int last = this.r[slot].Count - 1;
+						global::D.Card first = this.slots[slot][0];
+						int last = this.slots[slot].Count - 1;
 						for(int index = 0; index < last; index++)
 						{
-							this.r[slot][index] = this.r[slot][index + 1];
+							this.slots[slot][index] = this.slots[slot][index + 1];
 						}
-						this.r[slot].RemoveAt(last);
-						this.r[slot].Push(first);
+						this.slots[slot].RemoveAt(last);
+						this.slots[slot].Push(first);
 						this.currentSlot = slot;
 						this.currentSlot++;
 						break;
@@ -384,7 +384,7 @@ namespace Solitaire
 				{
 					this.rotating = false;
 					global::D.GameBase.T((byte)0, true);
-					this.t = global::D.Flow.FlowState.Ready;
+					this.flowState = global::D.Flow.FlowState.Ready;
 					return;
 				}
 			}
@@ -392,15 +392,15 @@ namespace Solitaire
 			{
 				// Spreads the last slot, which Restart made the end of SlotTotal, one card each
 				// onto slots 8, 9 and so on.
-				global::D.CardStack source = this.r[this.SlotTotal - 1];
+				global::D.CardStack source = this.slots[this.SlotTotal - 1];
 				int remaining = source.Count;
 				if(remaining-- != 0 && this.currentSlot != this.SlotTotal - 1)
 				{
-					this.r[this.currentSlot++].TakeFrom(ref source, remaining, true);
+					this.slots[this.currentSlot++].TakeFrom(ref source, remaining, true);
 					return;
 				}
 				global::D.GameBase.T((byte)0, true);
-				this.t = global::D.Flow.FlowState.Ready;
+				this.flowState = global::D.Flow.FlowState.Ready;
 			}
 		}
 		private void OnChoiceClosed(object sender, EventArgs e)
@@ -416,7 +416,7 @@ namespace Solitaire
 				switch(choice)
 				{
 				case 0:
-					foreach(global::D.Card card in this.m)
+					foreach(global::D.Card card in this.stock)
 					{
 						if(card.Suit != 1)
 						{
@@ -427,7 +427,7 @@ namespace Solitaire
 					MoveRules.Mode = 1;
 					break;
 				case 1:
-					foreach(global::D.Card card in this.m)
+					foreach(global::D.Card card in this.stock)
 					{
 						switch(card.Suit)
 						{
@@ -449,7 +449,7 @@ namespace Solitaire
 			{
 				MoveRules.Mode = 4;
 			}
-			this.t = global::D.Flow.FlowState.Stepping;
+			this.flowState = global::D.Flow.FlowState.Stepping;
 			this.U();
 		}
 		protected override void ResetLayout()
@@ -459,15 +459,15 @@ namespace Solitaire
 			MoveRules.SlotCount = 21;
 			base.ResetLayout();
 			this.slotBounds = new Rectangle[MoveRules.SlotCount];
-			this.l.h = 0;
-			// The width left after five cards is split over four gaps, plus a card width. With p =
-			// 71 this is (494 - 355) / 4 + 71 = 105.75.
-			MoveRules.BuildColumns(ref this.r, (float)((float)(494 - 5 * this.p) / (float)4 + this.p), this.q, this.p);
-			// << binds looser than +, so y = (q + 6) * 4 + 6, just below four rows.
-			Point deckOrigin = new Point(496 - this.p - 2, (this.q + 6 << 2) + 6);
-			this.m.Arrange(deckOrigin, this.o.Ranks, (float)-2, (float)2);
-			this.o.Ranks = MoveRules.TopValue;
-			this.l.BaseRank = MoveRules.TopValue;
+			this.table.h = 0;
+			// The width left after five cards is split over four gaps, plus a card width. With
+			// cardWidth = 71 this is (494 - 355) / 4 + 71 = 105.75.
+			MoveRules.BuildColumns(ref this.slots, (float)((float)(494 - 5 * this.cardWidth) / (float)4 + this.cardWidth), this.cardHeight, this.cardWidth);
+			// << binds looser than +, so y = (cardHeight + 6) * 4 + 6, just below four rows.
+			Point deckOrigin = new Point(496 - this.cardWidth - 2, (this.cardHeight + 6 << 2) + 6);
+			this.stock.Arrange(deckOrigin, this.settings.Ranks, (float)-2, (float)2);
+			this.settings.Ranks = MoveRules.TopValue;
+			this.table.BaseRank = MoveRules.TopValue;
 		}
 		protected override void OnPaintBackground(PaintEventArgs e)
 		{
@@ -477,22 +477,22 @@ namespace Solitaire
 				using(SolidBrush background = new SolidBrush(this.BackColor), band = new SolidBrush(global::D.Card.ColorOf(global::D.Card.Palette.Black)))
 				{
 					graphics.FillRectangle(background, this.ClientRectangle);
-					graphics.FillRectangle(band, this.l.Band);
+					graphics.FillRectangle(band, this.table.Band);
 					graphics.FillRectangle(background, this.centerGap);
 				}
-				Rectangle cell = new Rectangle(0, 0, this.p, this.q);
+				Rectangle cell = new Rectangle(0, 0, this.cardWidth, this.cardHeight);
 				int total = 21;
 				using(Font font = new Font(this.Font.FontFamily, (float)28, FontStyle.Bold))
 				using(global::B.GdiPainter painter = new global::B.GdiPainter(graphics))
 				{
 					for(int slot = 0; slot < total; slot++)
 					{
-						Point origin = this.r[slot].PositionOf(0);
+						Point origin = this.slots[slot].PositionOf(0);
 						cell.Location = origin;
-						graphics.DrawImage(this.l.EmptySlot, origin.X, origin.Y);
+						graphics.DrawImage(this.table.EmptySlot, origin.X, origin.Y);
 						if(slot < 8)
 						{
-							painter.DrawText(this.l.EmptyText, global::D.Card.ColorOf(global::D.Card.Palette.Taupe), font, cell);
+							painter.DrawText(this.table.EmptyText, global::D.Card.ColorOf(global::D.Card.Palette.Taupe), font, cell);
 						}
 					}
 				}
@@ -504,17 +504,17 @@ namespace Solitaire
 		protected override void OnParentChanged(EventArgs e)
 		{
 			base.OnParentChanged(e);
-			// Runs once, for the first parent: c and b are emptied below.
-			if(this.l.LeftColumn.IsEmpty)
+			// Runs once, for the first parent: LeftColumn and RightColumn are emptied below.
+			if(this.table.LeftColumn.IsEmpty)
 			{
 				return;
 			}
-			this.l.Band = new Rectangle(this.l.LeftColumn.Right, this.l.LeftColumn.Y, this.l.RightColumn.X - this.l.LeftColumn.Right, this.l.LeftColumn.Height);
-			this.l.LeftColumn = Rectangle.Empty;
-			this.l.RightColumn = Rectangle.Empty;
-			this.l.Band.X -= this.p - 4;
-			this.l.Band.Width = (this.p - 4 << 1) + 2;
-			this.centerGap = new Rectangle(this.l.Band.Width / 2 + this.l.Band.X - 5, this.l.Band.Y, 10, this.l.Band.Height);
+			this.table.Band = new Rectangle(this.table.LeftColumn.Right, this.table.LeftColumn.Y, this.table.RightColumn.X - this.table.LeftColumn.Right, this.table.LeftColumn.Height);
+			this.table.LeftColumn = Rectangle.Empty;
+			this.table.RightColumn = Rectangle.Empty;
+			this.table.Band.X -= this.cardWidth - 4;
+			this.table.Band.Width = (this.cardWidth - 4 << 1) + 2;
+			this.centerGap = new Rectangle(this.table.Band.Width / 2 + this.table.Band.X - 5, this.table.Band.Y, 10, this.table.Band.Height);
 			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 3;
 			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.Toolbar.ImageList;
 			// RemoveToolbarImage removes this appended image again, so the two must stay paired.
@@ -522,7 +522,7 @@ namespace Solitaire
 			global::H.ToolbarHost.Toolbar.ImageList = images;
 			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 3;
 			global::H.ToolbarHost.Toolbar.ButtonClick += new ToolBarButtonClickEventHandler(this.OnToolbarButtonClick);
-			this.k.Location = new Point(0, this.Height - 4 - (this.q >> 1));
+			this.statusBounds.Location = new Point(0, this.Height - 4 - (this.cardHeight >> 1));
 		}
 		protected override void RemoveToolbarImage()
 		{
@@ -534,9 +534,9 @@ namespace Solitaire
 		}
 		private void OnToolbarButtonClick(object sender, ToolBarButtonClickEventArgs e)
 		{
-			if(this.t == global::D.Flow.FlowState.Ready && (e.Button.ImageIndex == 3))
+			if(this.flowState == global::D.Flow.FlowState.Ready && (e.Button.ImageIndex == 3))
 			{
-				this.t = global::D.Flow.FlowState.AwaitingChoice;
+				this.flowState = global::D.Flow.FlowState.AwaitingChoice;
 				this.Restart();
 			}
 		}
@@ -545,12 +545,12 @@ namespace Solitaire
 			// slotBounds keeps 21 entries even when SlotCount shrinks.
 			for(int index = 0; index < this.slotBounds.Length; index++)
 			{
-				Point origin = this.r[index].PositionOf(0);
+				Point origin = this.slots[index].PositionOf(0);
 				ref Rectangle bounds = ref this.slotBounds[index];
-				bounds = new Rectangle(origin.X, origin.Y, this.p, this.q);
+				bounds = new Rectangle(origin.X, origin.Y, this.cardWidth, this.cardHeight);
 			}
 			global::D.GameBase.T((byte)0, true);
-			this.t = global::D.Flow.FlowState.Ready;
+			this.flowState = global::D.Flow.FlowState.Ready;
 		}
 		private bool TryMove(global::D.Card card, global::D.CardStack source, global::D.CardStack target, int sourceSlot, int targetSlot, ref bool started)
 		{
@@ -570,8 +570,8 @@ namespace Solitaire
 				if(card.Rank != (byte)12 || targetSlot > 7)
 				{
 					// Source before target, as RecordMove reads them.
-					this.j.Add(sourceSlot);
-					this.j.Add(targetSlot);
+					this.moves.Add(sourceSlot);
+					this.moves.Add(targetSlot);
 					global::D.GameBase.T((byte)3, true);
 				}
 				else
@@ -580,16 +580,16 @@ namespace Solitaire
 					if(this.completedPiles == 8)
 					{
 						global::D.GameBase.T((byte)1, false);
-						this.n = true;
-						this.w = this.W((short)5);
-						this.t = global::D.Flow.FlowState.Won;
-						this.j.Clear();
+						this.won = true;
+						this.message = this.W((short)5);
+						this.flowState = global::D.Flow.FlowState.Won;
+						this.moves.Clear();
 						global::D.GameBase.T((byte)3, false);
 					}
 					else
 					{
-						this.j.Add(sourceSlot);
-						this.j.Add(targetSlot);
+						this.moves.Add(sourceSlot);
+						this.moves.Add(targetSlot);
 						global::D.GameBase.T((byte)3, true);
 					}
 					card.Marked = true;
@@ -639,19 +639,19 @@ namespace Solitaire
 		}
 		protected override void RecordMove()
 		{
-			int count = this.j.Count;
+			int count = this.moves.Count;
 			global::D.CardStack stack = null;
 			int slot = this.SlotTotal;
 			try
 			{
-				// Pairs in j are (source, target), so after two decrements count indexes the
-				// source slot of the latest pair. Nothing is read when j is empty or the game is
-				// won.
-				if(count-- != 0 && !this.n)
+				// Pairs in moves are (source, target), so after two decrements count indexes the
+				// source slot of the latest pair. Nothing is read when moves is empty or the game
+				// is won.
+				if(count-- != 0 && !this.won)
 				{
 					count--;
-					slot = (int)this.j[count];
-					stack = this.r[slot];
+					slot = (int)this.moves[count];
+					stack = this.slots[slot];
 				}
 			}
 			catch
@@ -684,20 +684,20 @@ namespace Solitaire
 		}
 		internal void Restart()
 		{
-			this.j.Clear();
-			if(this.J != null)
+			this.moves.Clear();
+			if(this.selectedCard != null)
 			{
-				this.J.Deselect();
-				this.J = null;
+				this.selectedCard.Deselect();
+				this.selectedCard = null;
 			}
-			a = 0;
+			pressed = 0;
 			this.SetToolbarState(true, true);
 			if(this.dealing)
 			{
 				this.dealing = false;
 				this.rotating = true;
 				this.currentSlot = 8;
-				this.t = global::D.Flow.FlowState.Stepping;
+				this.flowState = global::D.Flow.FlowState.Stepping;
 				this.U();
 				return;
 			}
@@ -705,17 +705,17 @@ namespace Solitaire
 			// with none, there is nothing to spread and the game is Ready again.
 			for(short slot = 20; slot > 8; slot--)
 			{
-				if(this.r[slot].Count > 0)
+				if(this.slots[slot].Count > 0)
 				{
 					this.currentSlot = 8;
 					MoveRules.SlotCount = (short)(slot + 1);
-					this.t = global::D.Flow.FlowState.Stepping;
+					this.flowState = global::D.Flow.FlowState.Stepping;
 					this.U();
 					return;
 				}
 			}
 			global::D.GameBase.T((byte)0, true);
-			this.t = global::D.Flow.FlowState.Ready;
+			this.flowState = global::D.Flow.FlowState.Ready;
 		}
 		protected override void HandlePress(int x, int y)
 		{
@@ -724,37 +724,37 @@ namespace Solitaire
 				if(bounds.Contains(x, y))
 				{
 					int slot = global::System.Array.IndexOf(this.slotBounds, bounds, 0, this.slotBounds.Length);
-					global::D.CardStack target = this.r[slot];
+					global::D.CardStack target = this.slots[slot];
 					int top = target.Count;
 					if(top-- == 0)
 					{
-						if(this.J != null)
+						if(this.selectedCard != null)
 						{
-							this.J.Deselect();
-							global::D.CardStack source = this.J.Stack;
+							this.selectedCard.Deselect();
+							global::D.CardStack source = this.selectedCard.Stack;
 							int sourceSlot = this.E(source);
 							// An empty slot accepts only a king moving from the tableau to a
 							// foundation; any other selection is dropped.
 							if(sourceSlot <= 7 || slot >= 8)
 							{
-								this.J = null;
+								this.selectedCard = null;
 								break;
 							}
-							if(this.J.Rank == 13)
+							if(this.selectedCard.Rank == 13)
 							{
-								MoveRules.FindTarget(this.J, ref slot, ref this.r);
-								target = this.r[slot];
+								MoveRules.FindTarget(this.selectedCard, ref slot, ref this.slots);
+								target = this.slots[slot];
 							}
 							else
 							{
-								this.J = null;
+								this.selectedCard = null;
 								break;
 							}
 							top = source.Count - 1;
 							bool started = false;
-							if(this.TryMove(this.J, source, target, sourceSlot, slot, ref started))
+							if(this.TryMove(this.selectedCard, source, target, sourceSlot, slot, ref started))
 							{
-								global::D.Card previous = this.J;
+								global::D.Card previous = this.selectedCard;
 								// The cards beneath follow while each fits on the one moved before
 								// it.
 								while(top-- != 0)
@@ -767,7 +767,7 @@ namespace Solitaire
 									previous = card;
 								}
 							}
-							this.J = null;
+							this.selectedCard = null;
 						}
 					}
 					else
@@ -782,9 +782,9 @@ namespace Solitaire
 		{
 			global::D.CardStack target = card.Stack;
 			int targetSlot = this.E(target);
-			if(this.J != null)
+			if(this.selectedCard != null)
 			{
-				global::D.CardStack source = this.J.Stack;
+				global::D.CardStack source = this.selectedCard.Stack;
 				int sourceSlot = this.E(source);
 				bool toFoundation = targetSlot < 8 && sourceSlot > 7;
 				if(toFoundation || sourceSlot > 7 && targetSlot > 7)
@@ -792,7 +792,7 @@ namespace Solitaire
 					global::D.Card below = card;
 					int index = source.Count - 1;
 					bool started = false;
-					global::D.Card moving = this.J;
+					global::D.Card moving = this.selectedCard;
 					// && binds tighter than ||. Toward a foundation each card must rank one above
 					// the card below it; between tableau slots the order is reversed.
 					while(toFoundation && MoveRules.CanStack(moving, below) || !toFoundation && MoveRules.CanStack(below, moving))
@@ -813,11 +813,11 @@ namespace Solitaire
 					{
 						if(toFoundation)
 						{
-							this.J = null;
+							this.selectedCard = null;
 							return false;
 						}
 					}
-					this.J = null;
+					this.selectedCard = null;
 					// True only when nothing moved between tableau slots.
 					return !started;
 				}
@@ -831,13 +831,14 @@ namespace Solitaire
 		protected override void DropCard(global::D.Card card)
 		{
 			int slot = card.Suit - 1;
-			// l.SecondColumn picks the second foundation column, four slots on, before FindTarget checks it.
-			if(this.l.SecondColumn)
+			// table.SecondColumn picks the second foundation column, four slots on, before
+			// FindTarget checks it.
+			if(this.table.SecondColumn)
 			{
 				slot += 4;
 			}
-			MoveRules.FindTarget(card, ref slot, ref this.r);
-			global::D.CardStack target = this.r[slot];
+			MoveRules.FindTarget(card, ref slot, ref this.slots);
+			global::D.CardStack target = this.slots[slot];
 			global::D.CardStack source = card.Stack;
 			int index = source.Count - 1;
 			bool started = false;
@@ -859,7 +860,7 @@ namespace Solitaire
 				}
 				moving = source[index];
 			}
-			this.l.SecondColumn = false;
+			this.table.SecondColumn = false;
 		}
 		protected override System.Collections.ArrayList Snapshot { get {
 			System.Collections.ArrayList state = base.Snapshot;

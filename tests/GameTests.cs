@@ -34,10 +34,10 @@ namespace Solitaire.Tests
 			return typeof(global::D.GameBase).GetField(name, GameTests.Hidden).GetValue(this.game);
 		}
 		private global::D.CardStack[] Slots { get {
-			return (global::D.CardStack[])this.Get("r");
+			return (global::D.CardStack[])this.Get("slots");
 		}}
 		private global::D.CardStack Stock { get {
-			return (global::D.CardStack)this.Get("m");
+			return (global::D.CardStack)this.Get("stock");
 		}}
 		private static void Call(Type type, object target, string name, object argument)
 		{
@@ -46,9 +46,9 @@ namespace Solitaire.Tests
 		private void Pump(global::D.Flow.FlowState state)
 		{
 			DateTime end = DateTime.Now.AddSeconds(20);
-			while(!state.Equals(this.Get("t")))
+			while(!state.Equals(this.Get("flowState")))
 			{
-				Assert.True(DateTime.Now < end, "still " + this.Get("t"));
+				Assert.True(DateTime.Now < end, "still " + this.Get("flowState"));
 				Application.DoEvents();
 				System.Threading.Thread.Sleep(5);
 			}
@@ -153,7 +153,7 @@ namespace Solitaire.Tests
 			// The button is still down while the press is handled, so the four follows the five.
 			Assert.Same(five, this.Slots[9][1]);
 			Assert.Same(four, this.Slots[9][2]);
-			Assert.Equal(new object[]{8, 9, 8, 9}, ((System.Collections.ArrayList)this.Get("j")).ToArray());
+			Assert.Equal(new object[]{8, 9, 8, 9}, ((System.Collections.ArrayList)this.Get("moves")).ToArray());
 			Assert.True(global::H.ToolbarHost.Toolbar.Buttons[2].Enabled);
 			// A queen laid on a king between tableau slots completes no pile.
 			this.Lay(10, 3, 13);
@@ -189,7 +189,7 @@ namespace Solitaire.Tests
 			// The second-column flag prefers the suit's slot four on.
 			this.Lay(4, 1, 13);
 			ace = this.Lay(8, 1, 1);
-			((global::D.Table)this.Get("l")).SecondColumn = true;
+			((global::D.Table)this.Get("table")).SecondColumn = true;
 			this.Press(8);
 			this.Press(8);
 			Assert.Same(ace, this.Slots[4][1]);
@@ -230,7 +230,7 @@ namespace Solitaire.Tests
 			this.game.Dispose();
 			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 3;
 			this.Click(0);
-			Assert.Equal(global::D.Flow.FlowState.Ready, this.Get("t"));
+			Assert.Equal(global::D.Flow.FlowState.Ready, this.Get("flowState"));
 		}
 		[Fact]
 		public void DealButtonEndsWhenTheHighSlotsHoldTooFewCards()
@@ -256,8 +256,8 @@ namespace Solitaire.Tests
 			typeof(GameForm).GetField("completedPiles", GameTests.Hidden).SetValue(this.game, 7);
 			this.Press(8);
 			this.Press(0);
-			Assert.Equal(global::D.Flow.FlowState.Won, this.Get("t"));
-			Assert.Equal("#5", this.Get("w"));
+			Assert.Equal(global::D.Flow.FlowState.Won, this.Get("flowState"));
+			Assert.Equal("#5", this.Get("message"));
 			Assert.False(global::H.ToolbarHost.Toolbar.Buttons[0].Enabled);
 			Assert.False(global::H.ToolbarHost.Toolbar.Buttons[2].Enabled);
 		}
@@ -269,7 +269,7 @@ namespace Solitaire.Tests
 			this.Lay(0, 1, 12).Marked = true;
 			global::D.Card king = this.Lay(8, 1, 13);
 			this.Press(0);
-			Assert.Null(this.Get("J"));
+			Assert.Null(this.Get("selectedCard"));
 			this.Press(8);
 			this.Press(0);
 			Assert.Same(king, this.Slots[8][0]);

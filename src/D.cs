@@ -204,7 +204,7 @@ namespace D
 			this.timer.Tick += new EventHandler(this.OnTimerTick);
 			global::H.ToolbarHost.Toolbar.ButtonClick += new ToolBarButtonClickEventHandler(this.OnToolbarClick);
 			this.BeginPhase();
-			this.U();
+			this.StartTimer();
 		}
 		private Rectangle ColumnBounds(int first)
 		{
@@ -243,7 +243,7 @@ namespace D
 			}
 			if(this.moves.Count == 0)
 			{
-				GameBase.T((byte)3, false);
+				GameBase.EnableButton((byte)3, false);
 			}
 		}
 		protected virtual ArrayList Snapshot { get {
@@ -253,7 +253,7 @@ namespace D
 			state.Add(cards);
 			return state;
 		}}
-		protected void U()
+		protected void StartTimer()
 		{
 			this.timer.Start();
 		}
@@ -315,7 +315,7 @@ namespace D
 		/// <summary>
 		/// Repaints, then waits up to timeout ms while the button is down; true once it is up.
 		/// </summary>
-		protected bool D(ushort timeout)
+		protected bool WaitForRelease(ushort timeout)
 		{
 			this.Refresh();
 			int end = Environment.TickCount + timeout;
@@ -326,21 +326,21 @@ namespace D
 			}
 			return this.pressed != 1;
 		}
-		protected int E(CardStack stack)
+		protected int SlotIndex(CardStack stack)
 		{
 			return Array.IndexOf(this.slots, stack);
 		}
 		/// <summary>
 		/// The strings are hidden in the original resources: this answers "#" and the number.
 		/// </summary>
-		protected string W(short id)
+		protected string GetString(short id)
 		{
 			return "#" + id;
 		}
 		/// <summary>
 		/// Button 0 is every toolbar button, n the n-th.
 		/// </summary>
-		protected static void T(byte button, bool enabled)
+		protected static void EnableButton(byte button, bool enabled)
 		{
 			ToolBar.ToolBarButtonCollection buttons = global::H.ToolbarHost.Toolbar.Buttons;
 			if(button == 0)

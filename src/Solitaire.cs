@@ -322,9 +322,9 @@ namespace Solitaire
 				this.flowState = global::D.Flow.FlowState.AwaitingChoice;
 				ChoicePanel.ImageFactory factory = new ChoicePanel.ImageFactory(global::D.Flow.CardFactory.SuitImage);
 				string[] captions = new string[3];
-				captions[0] = this.W((short)1);
-				captions[1] = this.W((short)2);
-				captions[2] = this.W((short)3);
+				captions[0] = this.GetString((short)1);
+				captions[1] = this.GetString((short)2);
+				captions[2] = this.GetString((short)3);
 				ChoicePanel panel = new ChoicePanel(factory, captions);
 				panel.Disposed += new EventHandler(this.OnChoiceClosed);
 				this.controlRemovedHandler = new ControlEventHandler(this.OnControlRemoved);
@@ -383,7 +383,7 @@ namespace Solitaire
 				if(this.currentSlot == 21)
 				{
 					this.rotating = false;
-					global::D.GameBase.T((byte)0, true);
+					global::D.GameBase.EnableButton((byte)0, true);
 					this.flowState = global::D.Flow.FlowState.Ready;
 					return;
 				}
@@ -399,7 +399,7 @@ namespace Solitaire
 					this.slots[this.currentSlot++].TakeFrom(ref source, remaining, true);
 					return;
 				}
-				global::D.GameBase.T((byte)0, true);
+				global::D.GameBase.EnableButton((byte)0, true);
 				this.flowState = global::D.Flow.FlowState.Ready;
 			}
 		}
@@ -450,7 +450,7 @@ namespace Solitaire
 				MoveRules.Mode = 4;
 			}
 			this.flowState = global::D.Flow.FlowState.Stepping;
-			this.U();
+			this.StartTimer();
 		}
 		protected override void ResetLayout()
 		{
@@ -549,15 +549,15 @@ namespace Solitaire
 				ref Rectangle bounds = ref this.slotBounds[index];
 				bounds = new Rectangle(origin.X, origin.Y, this.cardWidth, this.cardHeight);
 			}
-			global::D.GameBase.T((byte)0, true);
+			global::D.GameBase.EnableButton((byte)0, true);
 			this.flowState = global::D.Flow.FlowState.Ready;
 		}
 		private bool TryMove(global::D.Card card, global::D.CardStack source, global::D.CardStack target, int sourceSlot, int targetSlot, ref bool started)
 		{
 			int count = target.Count;
-			// After the first card of a run, a true result from D with the release timeout ends
-			// the run.
-			if(started && this.D((ushort)360))
+			// After the first card of a run, a true result from WaitForRelease with the release
+			// timeout ends the run.
+			if(started && this.WaitForRelease((ushort)360))
 			{
 				return false;
 			}
@@ -572,25 +572,25 @@ namespace Solitaire
 					// Source before target, as RecordMove reads them.
 					this.moves.Add(sourceSlot);
 					this.moves.Add(targetSlot);
-					global::D.GameBase.T((byte)3, true);
+					global::D.GameBase.EnableButton((byte)3, true);
 				}
 				else
 				{
 					this.completedPiles++;
 					if(this.completedPiles == 8)
 					{
-						global::D.GameBase.T((byte)1, false);
+						global::D.GameBase.EnableButton((byte)1, false);
 						this.won = true;
-						this.message = this.W((short)5);
+						this.message = this.GetString((short)5);
 						this.flowState = global::D.Flow.FlowState.Won;
 						this.moves.Clear();
-						global::D.GameBase.T((byte)3, false);
+						global::D.GameBase.EnableButton((byte)3, false);
 					}
 					else
 					{
 						this.moves.Add(sourceSlot);
 						this.moves.Add(targetSlot);
-						global::D.GameBase.T((byte)3, true);
+						global::D.GameBase.EnableButton((byte)3, true);
 					}
 					card.Marked = true;
 				}
@@ -698,7 +698,7 @@ namespace Solitaire
 				this.rotating = true;
 				this.currentSlot = 8;
 				this.flowState = global::D.Flow.FlowState.Stepping;
-				this.U();
+				this.StartTimer();
 				return;
 			}
 			// Stops above slot 8, and SlotTotal then ends at the highest slot still holding cards;
@@ -710,11 +710,11 @@ namespace Solitaire
 					this.currentSlot = 8;
 					MoveRules.SlotCount = (short)(slot + 1);
 					this.flowState = global::D.Flow.FlowState.Stepping;
-					this.U();
+					this.StartTimer();
 					return;
 				}
 			}
-			global::D.GameBase.T((byte)0, true);
+			global::D.GameBase.EnableButton((byte)0, true);
 			this.flowState = global::D.Flow.FlowState.Ready;
 		}
 		protected override void HandlePress(int x, int y)
@@ -732,7 +732,7 @@ namespace Solitaire
 						{
 							this.selectedCard.Deselect();
 							global::D.CardStack source = this.selectedCard.Stack;
-							int sourceSlot = this.E(source);
+							int sourceSlot = this.SlotIndex(source);
 							// An empty slot accepts only a king moving from the tableau to a
 							// foundation; any other selection is dropped.
 							if(sourceSlot <= 7 || slot >= 8)
@@ -781,11 +781,11 @@ namespace Solitaire
 		protected override bool CanDrop(global::D.Card card)
 		{
 			global::D.CardStack target = card.Stack;
-			int targetSlot = this.E(target);
+			int targetSlot = this.SlotIndex(target);
 			if(this.selectedCard != null)
 			{
 				global::D.CardStack source = this.selectedCard.Stack;
-				int sourceSlot = this.E(source);
+				int sourceSlot = this.SlotIndex(source);
 				bool toFoundation = targetSlot < 8 && sourceSlot > 7;
 				if(toFoundation || sourceSlot > 7 && targetSlot > 7)
 				{
@@ -842,7 +842,7 @@ namespace Solitaire
 			global::D.CardStack source = card.Stack;
 			int index = source.Count - 1;
 			bool started = false;
-			int sourceSlot = this.E(source);
+			int sourceSlot = this.SlotIndex(source);
 			// An empty target takes only a king, and afterwards the run continues while each card
 			// fits on the new top.
 			bool emptyStart = target.Count == 0 && card.Rank == MoveRules.TopValue;

@@ -557,7 +557,7 @@ namespace Solitaire
 			int count = target.Count;
 			// After the first card of a run, a true result from WaitForRelease with the release
 			// timeout ends the run.
-			if(started && this.WaitForRelease((ushort)360))
+			if(started && this.WaitForRelease(GameForm.ReleaseTimeout))
 			{
 				return false;
 			}
@@ -567,7 +567,7 @@ namespace Solitaire
 				source.Remove(card);
 				target.Push(card);
 				// The queen is the last card of a pile on a foundation.
-				if(card.Rank != (byte)12 || targetSlot > 7)
+				if(card.Rank != MoveRules.SpecialRank || targetSlot > 7)
 				{
 					// Source before target, as RecordMove reads them.
 					this.moves.Add(sourceSlot);
@@ -740,7 +740,7 @@ namespace Solitaire
 								this.selectedCard = null;
 								break;
 							}
-							if(this.selectedCard.Rank == 13)
+							if(this.selectedCard.Rank == MoveRules.TopValue)
 							{
 								MoveRules.FindTarget(this.selectedCard, ref slot, ref this.slots);
 								target = this.slots[slot];

@@ -22,7 +22,7 @@ namespace D.Flow
 			Bitmap image = new Bitmap(18, 20);
 			Color colour = value > 2?Color.Red:(background.GetBrightness() < 0.5f?Color.White:Color.Black);
 			using(Graphics graphics = Graphics.FromImage(image))
-			using(Font font = new Font(FontFamily.GenericSansSerif, (float)11))
+			using(Font font = new Font(FontFamily.GenericSansSerif, 11))
 			using(SolidBrush brush = new SolidBrush(colour))
 			{
 				graphics.Clear(background);

@@ -243,7 +243,7 @@ namespace D
 			}
 			if(this.moves.Count == 0)
 			{
-				GameBase.EnableButton((byte)3, false);
+				GameBase.EnableButton(3, false);
 			}
 		}
 		protected virtual ArrayList Snapshot { get {
@@ -356,9 +356,9 @@ namespace D
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			base.OnPaint(e);
-			using(Font font = new Font(FontFamily.GenericSansSerif, (float)10, FontStyle.Bold))
+			using(Font font = new Font(FontFamily.GenericSansSerif, 10, FontStyle.Bold))
 			using(SolidBrush back = new SolidBrush(Card.ColorOf(Card.Palette.Navy)))
-			using(Pen frame = new Pen(Card.ColorOf(Card.Palette.Turquoise), (float)3))
+			using(Pen frame = new Pen(Card.ColorOf(Card.Palette.Turquoise), 3))
 			using(global::B.GdiPainter painter = new global::B.GdiPainter(e.Graphics))
 			{
 				this.PaintStack(this.stock, e.Graphics, font, back, frame);

@@ -166,7 +166,7 @@ namespace Solitaire
 	{
 		public delegate Bitmap ImageFactory(int value, Color background);
 		private global::B.PictureSlot closeButton;
-		private Font captionFont = new Font(FontFamily.GenericSansSerif, (float)11, FontStyle.Italic);
+		private Font captionFont = new Font(FontFamily.GenericSansSerif, 11, FontStyle.Italic);
 		/// <summary>
 		/// Static, so the last choice is preselected next time.
 		/// </summary>
@@ -181,7 +181,7 @@ namespace Solitaire
 			this.BackColor = global::D.Card.ColorOf(global::D.Card.Palette.Navy);
 			this.ForeColor = global::D.Card.ColorOf(global::D.Card.Palette.Turquoise);
 			this.closeButton = new global::B.PictureSlot();
-			Bitmap closeImage = default(Bitmap);
+			Bitmap closeImage;
 			using(global::E.ImageLoader loader = new global::E.ImageLoader())
 			{
 				closeImage = loader.Load(0);
@@ -203,7 +203,7 @@ namespace Solitaire
 				int index = 0;
 				while(index < this.optionIcons[row].Length)
 				{
-					global::System.Windows.Forms.PictureBox icon = new global::System.Windows.Forms.PictureBox();
+					PictureBox icon = new PictureBox();
 					icon.Size = new Size(18, 20);
 					icon.Location = new Point(this.checkBoxes[row].Location.X - 25 - offset, this.checkBoxes[row].Location.Y - 2);
 					icon.Image = factory(this.optionIcons[row][index], this.BackColor);
@@ -306,7 +306,7 @@ namespace Solitaire
 		private Rectangle centerGap;
 		private bool rotating;
 		private int completedPiles;
-		public GameForm(global::D.GameSettings[] settings, int level, global::System.Reflection.Module module):base(settings, level, module)
+		public GameForm(global::D.GameSettings[] settings, int level, System.Reflection.Module module):base(settings, level, module)
 		{
 		}
 		protected override void BeginPhase()
@@ -322,9 +322,9 @@ namespace Solitaire
 				this.flowState = global::D.Flow.FlowState.AwaitingChoice;
 				ChoicePanel.ImageFactory factory = new ChoicePanel.ImageFactory(global::D.Flow.CardFactory.SuitImage);
 				string[] captions = new string[3];
-				captions[0] = this.GetString((short)1);
-				captions[1] = this.GetString((short)2);
-				captions[2] = this.GetString((short)3);
+				captions[0] = this.GetString(1);
+				captions[1] = this.GetString(2);
+				captions[2] = this.GetString(3);
 				ChoicePanel panel = new ChoicePanel(factory, captions);
 				panel.Disposed += new EventHandler(this.OnChoiceClosed);
 				this.controlRemovedHandler = new ControlEventHandler(this.OnControlRemoved);
@@ -383,7 +383,7 @@ namespace Solitaire
 				if(this.currentSlot == 21)
 				{
 					this.rotating = false;
-					global::D.GameBase.EnableButton((byte)0, true);
+					global::D.GameBase.EnableButton(0, true);
 					this.flowState = global::D.Flow.FlowState.Ready;
 					return;
 				}
@@ -399,7 +399,7 @@ namespace Solitaire
 					this.slots[this.currentSlot++].TakeFrom(ref source, remaining, true);
 					return;
 				}
-				global::D.GameBase.EnableButton((byte)0, true);
+				global::D.GameBase.EnableButton(0, true);
 				this.flowState = global::D.Flow.FlowState.Ready;
 			}
 		}
@@ -408,7 +408,6 @@ namespace Solitaire
 			try
 			{
 				this.ControlRemoved -= this.controlRemovedHandler;
-				global::D.Card replacement;
 				int choice = ChoicePanel.GetSelectedIndex();
 				// Choice 0 makes every card suit 1. Choice 1 folds suit 2 into 1 and suit 3 into
 				// 4. Mode must match, since CandidateColumns reads it; choice 2 keeps four suits.
@@ -420,8 +419,7 @@ namespace Solitaire
 					{
 						if(card.Suit != 1)
 						{
-							replacement = new global::D.Card(1, card.Rank);
-							card.CopyFrom(replacement);
+							card.CopyFrom(new global::D.Card(1, card.Rank));
 						}
 					}
 					MoveRules.Mode = 1;
@@ -432,12 +430,10 @@ namespace Solitaire
 						switch(card.Suit)
 						{
 						case 2:
-							replacement = new global::D.Card(1, card.Rank);
-							card.CopyFrom(replacement);
+							card.CopyFrom(new global::D.Card(1, card.Rank));
 							break;
 						case 3:
-							replacement = new global::D.Card(4, card.Rank);
-							card.CopyFrom(replacement);
+							card.CopyFrom(new global::D.Card(4, card.Rank));
 							break;
 						}
 					}
@@ -462,10 +458,10 @@ namespace Solitaire
 			this.table.h = 0;
 			// The width left after five cards is split over four gaps, plus a card width. With
 			// cardWidth = 71 this is (494 - 355) / 4 + 71 = 105.75.
-			MoveRules.BuildColumns(ref this.slots, (float)((float)(494 - 5 * this.cardWidth) / (float)4 + this.cardWidth), this.cardHeight, this.cardWidth);
+			MoveRules.BuildColumns(ref this.slots, (float)(494 - 5 * this.cardWidth) / 4 + this.cardWidth, this.cardHeight, this.cardWidth);
 			// << binds looser than +, so y = (cardHeight + 6) * 4 + 6, just below four rows.
 			Point deckOrigin = new Point(496 - this.cardWidth - 2, (this.cardHeight + 6 << 2) + 6);
-			this.stock.Arrange(deckOrigin, this.settings.Ranks, (float)-2, (float)2);
+			this.stock.Arrange(deckOrigin, this.settings.Ranks, -2, 2);
 			this.settings.Ranks = MoveRules.TopValue;
 			this.table.BaseRank = MoveRules.TopValue;
 		}
@@ -481,11 +477,10 @@ namespace Solitaire
 					graphics.FillRectangle(background, this.centerGap);
 				}
 				Rectangle cell = new Rectangle(0, 0, this.cardWidth, this.cardHeight);
-				int total = 21;
-				using(Font font = new Font(this.Font.FontFamily, (float)28, FontStyle.Bold))
+				using(Font font = new Font(this.Font.FontFamily, 28, FontStyle.Bold))
 				using(global::B.GdiPainter painter = new global::B.GdiPainter(graphics))
 				{
-					for(int slot = 0; slot < total; slot++)
+					for(int slot = 0; slot < 21; slot++)
 					{
 						Point origin = this.slots[slot].PositionOf(0);
 						cell.Location = origin;
@@ -516,7 +511,7 @@ namespace Solitaire
 			this.table.Band.Width = (this.cardWidth - 4 << 1) + 2;
 			this.centerGap = new Rectangle(this.table.Band.Width / 2 + this.table.Band.X - 5, this.table.Band.Y, 10, this.table.Band.Height);
 			global::H.ToolbarHost.Toolbar.Buttons[0].ImageIndex = 3;
-			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.Toolbar.ImageList;
+			ImageList images = global::H.ToolbarHost.Toolbar.ImageList;
 			// RemoveToolbarImage removes this appended image again, so the two must stay paired.
 			images.Images.Add(images.Images[0]);
 			global::H.ToolbarHost.Toolbar.ImageList = images;
@@ -526,7 +521,7 @@ namespace Solitaire
 		}
 		protected override void RemoveToolbarImage()
 		{
-			global::System.Windows.Forms.ImageList images = global::H.ToolbarHost.Toolbar.ImageList;
+			ImageList images = global::H.ToolbarHost.Toolbar.ImageList;
 			images.Images.RemoveAt(images.Images.Count - 1);
 			global::H.ToolbarHost.Toolbar.ImageList = images;
 			global::H.ToolbarHost.Toolbar.ButtonClick -= new ToolBarButtonClickEventHandler(this.OnToolbarButtonClick);
@@ -546,10 +541,9 @@ namespace Solitaire
 			for(int index = 0; index < this.slotBounds.Length; index++)
 			{
 				Point origin = this.slots[index].PositionOf(0);
-				ref Rectangle bounds = ref this.slotBounds[index];
-				bounds = new Rectangle(origin.X, origin.Y, this.cardWidth, this.cardHeight);
+				this.slotBounds[index] = new Rectangle(origin.X, origin.Y, this.cardWidth, this.cardHeight);
 			}
-			global::D.GameBase.EnableButton((byte)0, true);
+			global::D.GameBase.EnableButton(0, true);
 			this.flowState = global::D.Flow.FlowState.Ready;
 		}
 		private bool TryMove(global::D.Card card, global::D.CardStack source, global::D.CardStack target, int sourceSlot, int targetSlot, ref bool started)
@@ -572,30 +566,30 @@ namespace Solitaire
 					// Source before target, as RecordMove reads them.
 					this.moves.Add(sourceSlot);
 					this.moves.Add(targetSlot);
-					global::D.GameBase.EnableButton((byte)3, true);
+					global::D.GameBase.EnableButton(3, true);
 				}
 				else
 				{
 					this.completedPiles++;
 					if(this.completedPiles == 8)
 					{
-						global::D.GameBase.EnableButton((byte)1, false);
+						global::D.GameBase.EnableButton(1, false);
 						this.won = true;
-						this.message = this.GetString((short)5);
+						this.message = this.GetString(5);
 						this.flowState = global::D.Flow.FlowState.Won;
 						this.moves.Clear();
-						global::D.GameBase.EnableButton((byte)3, false);
+						global::D.GameBase.EnableButton(3, false);
 					}
 					else
 					{
 						this.moves.Add(sourceSlot);
 						this.moves.Add(targetSlot);
-						global::D.GameBase.EnableButton((byte)3, true);
+						global::D.GameBase.EnableButton(3, true);
 					}
 					card.Marked = true;
 				}
 				// Lets each card of a run paint before the next one moves.
-				global::System.Windows.Forms.Application.DoEvents();
+				Application.DoEvents();
 			}
 			return started;
 		}
@@ -604,7 +598,7 @@ namespace Solitaire
 			if(this.Controls.Count == 1 && this.Controls[0].GetType().Equals(typeof(ChoicePanel)))
 			{
 				global::H.ToolbarHost.Toolbar.Visible = true;
-				foreach(global::System.Windows.Forms.ToolBarButton button in global::H.ToolbarHost.Toolbar.Buttons)
+				foreach(ToolBarButton button in global::H.ToolbarHost.Toolbar.Buttons)
 				{
 					button.Visible = true;
 				}
@@ -612,10 +606,10 @@ namespace Solitaire
 		}
 		private void SetToolbarState(bool visible, bool disable)
 		{
-			global::System.Windows.Forms.ToolBar.ToolBarButtonCollection buttons = global::H.ToolbarHost.Toolbar.Buttons;
+			ToolBar.ToolBarButtonCollection buttons = global::H.ToolbarHost.Toolbar.Buttons;
 			if(visible)
 			{
-				foreach(global::System.Windows.Forms.ToolBarButton button in buttons)
+				foreach(ToolBarButton button in buttons)
 				{
 					if(disable && button.Enabled)
 					{
@@ -714,7 +708,7 @@ namespace Solitaire
 					return;
 				}
 			}
-			global::D.GameBase.EnableButton((byte)0, true);
+			global::D.GameBase.EnableButton(0, true);
 			this.flowState = global::D.Flow.FlowState.Ready;
 		}
 		protected override void HandlePress(int x, int y)
@@ -723,7 +717,7 @@ namespace Solitaire
 			{
 				if(bounds.Contains(x, y))
 				{
-					int slot = global::System.Array.IndexOf(this.slotBounds, bounds, 0, this.slotBounds.Length);
+					int slot = Array.IndexOf(this.slotBounds, bounds, 0, this.slotBounds.Length);
 					global::D.CardStack target = this.slots[slot];
 					int top = target.Count;
 					if(top-- == 0)
@@ -868,7 +862,7 @@ namespace Solitaire
 			return state;
 		}}
 		protected override int SlotTotal { get {
-			return (int)MoveRules.SlotCount;
+			return MoveRules.SlotCount;
 		}}
 	}
 }

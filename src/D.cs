@@ -231,7 +231,7 @@ namespace D
 		/// <summary>
 		/// Undo: moves holds (source, target) slot pairs, and the target's top goes back to the source.
 		/// </summary>
-		protected virtual void RecordMove()
+		protected virtual void UndoMove()
 		{
 			int count = this.moves.Count;
 			if(count != 0)
@@ -401,7 +401,7 @@ namespace D
 					this.selectedCard.Deselect();
 					this.selectedCard = null;
 				}
-				this.RecordMove();
+				this.UndoMove();
 				this.Invalidate();
 			}
 		}

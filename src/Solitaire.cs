@@ -563,7 +563,7 @@ namespace Solitaire
 				// The queen is the last card of a pile on a foundation.
 				if(card.Rank != MoveRules.SpecialRank || targetSlot > 7)
 				{
-					// Source before target, as RecordMove reads them.
+					// Source before target, as UndoMove reads them.
 					this.moves.Add(sourceSlot);
 					this.moves.Add(targetSlot);
 					global::D.GameBase.EnableButton(3, true);
@@ -631,7 +631,7 @@ namespace Solitaire
 			}
 			global::H.ToolbarHost.Toolbar.Visible = visible;
 		}
-		protected override void RecordMove()
+		protected override void UndoMove()
 		{
 			int count = this.moves.Count;
 			global::D.CardStack stack = null;
@@ -651,10 +651,10 @@ namespace Solitaire
 			catch
 			{
 			}
-			base.RecordMove();
+			base.UndoMove();
 			try
 			{
-				// After base.RecordMove, if that slot is a foundation whose top is unmarked, the
+				// After base.UndoMove, if that slot is a foundation whose top is unmarked, the
 				// top is counted and marked. If it is a tableau slot whose top is marked, it is
 				// uncounted and unmarked.
 				if(stack != null && slot < this.SlotTotal)
